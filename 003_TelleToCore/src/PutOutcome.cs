@@ -12,4 +12,7 @@ public enum PutOutcome
 
     // The new one was older than what was already spooled; nothing to do.
     DroppedOlder,
+
+    // The write failed (disk full): nothing was spooled.
+    SpoolFull,
 }
