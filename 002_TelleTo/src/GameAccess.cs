@@ -197,6 +197,15 @@ namespace TelleTo
             return p != null ? Visibility(p.GetGetMethod(true)) : "missing";
         }
 
+        // The profile's deaths stat (m_playerStats.m_stats[Deaths]); null when this build has none.
+        public static float? DeathsStat(PlayerProfile profile)
+        {
+            if (!TryRead(profile, "m_playerStats", out object stats) || !TryRead(stats, "m_stats", out object map)) return null;
+            foreach (DictionaryEntry e in map as IDictionary ?? new Hashtable())
+                if (e.Key.ToString() == "Deaths" && e.Value is float v) return v;
+            return null;
+        }
+
         public static MethodInfo ItemDropAwake()
         {
             // DeclaredOnly and no parameters, so an inherited or overloaded Awake is not returned.

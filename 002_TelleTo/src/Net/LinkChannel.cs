@@ -5,19 +5,6 @@ using System.IO;
 using System.IO.Compression;
 
 namespace TelleTo.Net {
-    /// <summary>What a transfer carries. Decides the body cap.</summary>
-    internal enum PayloadKind : byte {
-        /// <summary>
-        /// Hello is version and mod-set information only, so it gets the smallest cap; the byte
-        /// values are written on the wire and must match on both ends.
-        /// </summary>
-        Hello = 0,
-        Character = 1,
-        Map = 2,
-        Items = 3,
-        Blob = 4,
-    }
-
     /// <summary>
     /// Chunked, back-pressured transfer of gzipped documents from the client to the server
     /// over the routed RPC the game already opens to it. Every transfer is logged when queued
@@ -40,6 +27,7 @@ namespace TelleTo.Net {
                 case PayloadKind.Map: return 8 * 1024 * 1024;
                 case PayloadKind.Items: return 12 * 1024 * 1024;
                 case PayloadKind.Blob: return 16 * 1024 * 1024;
+                case PayloadKind.PieceIcons: return 1024 * 1024;
                 default: return 0;
             }
         }

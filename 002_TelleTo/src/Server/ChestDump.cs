@@ -13,7 +13,7 @@ namespace TelleTo.Server
     /**
      * Reads every storage chest straight from the ZDOs and writes a stock count to the log.
      *
-     * Runs a configured number of times, a configured number of minutes apart: every run after the first reports what changed since the one before. Only logs; Chests.Dump = false turns it off.
+     * Runs a configured number of times, a configured number of minutes apart: every run after the first reports what changed since the one before. Only logs; Chests.DiagnosticDump = true turns it on.
      */
     internal static class ChestDump
     {
@@ -50,7 +50,7 @@ namespace TelleTo.Server
             _chosenLoader = null;
 
             // Reset state first so a restart never compares against a run from before.
-            if (!PluginConfig.ChestsDumpOnStart.Value)
+            if (!PluginConfig.ChestsDiagnosticDump.Value)
             {
                 _nextRunAt = DateTime.MaxValue;
                 return;
@@ -58,7 +58,7 @@ namespace TelleTo.Server
 
             _runsTotal = PluginConfig.ChestsDumpRuns.Value;
             _nextRunAt = DateTime.UtcNow.AddSeconds(FirstDelaySeconds);
-            Log.Info($"chestdump: ON (Chests.Dump, default on) — {_runsTotal} run(s), the first in {FirstDelaySeconds} s, then {PluginConfig.ChestsDumpRerunMinutes.Value} min apart; logs only, uploads nothing; materials {string.Join(",", Materials())}");
+            Log.Info($"chestdump: ON (Chests.DiagnosticDump) — {_runsTotal} run(s), the first in {FirstDelaySeconds} s, then {PluginConfig.ChestsDumpRerunMinutes.Value} min apart; logs only, uploads nothing; materials {string.Join(",", Materials())}");
         }
 
         public static void Stop()
@@ -88,7 +88,7 @@ namespace TelleTo.Server
                 else
                 {
                     _nextRunAt = DateTime.MaxValue;
-                    Log.Info($"chestdump: finished ({_runsTotal} run(s)); it runs again after the next start unless [Chests] Dump = false");
+                    Log.Info($"chestdump: finished ({_runsTotal} run(s)); it runs again after the next start unless [Chests] DiagnosticDump = false");
                 }
                 return;
             }
