@@ -31,6 +31,14 @@ namespace TelleTo
             ClientHalf.OnProfileSaved(setLogoutPoint);
         }
 
+        // Only the local player's own death is recorded.
+        [HarmonyPatch(typeof(Player), "OnDeath")]
+        [HarmonyPostfix]
+        private static void Player_OnDeath_Postfix(Player __instance)
+        {
+            if (__instance == Player.m_localPlayer) DeathRecorder.OnLocalDeath(__instance);
+        }
+
         // Console command registration is reflection-checked, so a changed constructor only logs a warning.
         [HarmonyPatch(typeof(Terminal), "InitTerminal")]
         [HarmonyPostfix]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using TelleTo.Contract;
+using TelleTo.Core;
 using TelleTo.Net;
 
 namespace TelleTo.Client {
@@ -20,7 +21,7 @@ namespace TelleTo.Client {
             doc.CapturedAt = MessageJson.Timestamp(DateTime.UtcNow);
             doc.GameVersion = GameInfo.GameVersion();
             // Must be kept equal to the modVersion sent in the hello.
-            doc.ModVersion = "0.2.3";
+            doc.ModVersion = "0.5.0";
 
             doc.Character = new CharacterIdentity {
                 SteamId = GameInfo.LocalSteamId(),
@@ -36,8 +37,11 @@ namespace TelleTo.Client {
 
             // Each list is capped after sorting, so what is dropped is always the ordinal tail.
             doc.Trophies = PrefabList(GameAccess.Trophies(p), 1024, "trophies");
-            doc.KnownItems = PrefabList(GameAccess.KnownMaterial(p), 8192, "knownItems");
-            doc.KnownRecipes = PrefabList(GameAccess.KnownRecipes(p), 8192, "knownRecipes");
+            KnownNameLookup.Tables known = KnownNameLookup.Current();
+            doc.KnownItems = KnownNameMapper.Map(GameAccess.KnownMaterial(p), known.Items, 8192).Prefabs;
+            doc.KnownRecipes = KnownNameMapper.Map(GameAccess.KnownRecipes(p), known.Recipes, 8192).Prefabs;
+            doc.Deaths = DeathRecorder.ForMessage(p, doc.CapturedAt);
+            doc.DeathCount = DeathRecorder.DeathCount();
             return doc;
         }
 

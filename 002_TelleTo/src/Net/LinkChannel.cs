@@ -428,8 +428,9 @@ namespace TelleTo.Net {
 
         static void OnControl(long sender, ZPackage pkg) {
             try {
-                // only the server talks control; a client ignores control from anyone else
-                if (_isServer || sender != GameAccess.ServerRoutedId()) {
+                // only the server talks control; a client ignores control from anyone else. On a
+                // listen host the server is this process, so its own client hears it too.
+                if (!Roles.IsClient || sender != GameAccess.ServerRoutedId()) {
                     return;
                 }
                 int protocol = pkg.ReadInt();
