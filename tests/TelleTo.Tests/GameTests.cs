@@ -181,3 +181,117 @@ public class PluginTests
         finally { znet.OnDestroy(); }
     }
 }
+
+[Collection("game")]
+public class ServerJobTests
+{
+    private readonly GameFixture _game;
+    public ServerJobTests(GameFixture game) { _game = game; }
+
+    private static ContainersHeader Header() => new ContainersHeader
+    { ServerId = "srv1", GameVersion = "0.219.16", ModVersion = "0.5.0", WorldUid = "424242", CapturedAtUtc = DateTime.UtcNow };
+
+    [Fact]
+    public void BaseMapIsRenderedUploadedFirstAndCachedForTheNextStart()
+    {
+        var znet = Host.Join("dedicated", _game.World, null, null, 0);
+        string blobs = Path.Combine(_game.Store, "blobs");
+        try
+        {
+            Assert.True(_game.FramesUntil(znet, () => Directory.Exists(blobs) && Directory.GetFiles(blobs).Any(f => new FileInfo(f).Length > 0 && Png.Sha256Hex(File.ReadAllBytes(f)) + ".png" == Path.GetFileName(f)
+                && BitConverter.ToInt32(File.ReadAllBytes(f).Skip(16).Take(4).Reverse().ToArray(), 0) == 256), 40), "base map PNG stored");
+        }
+        finally { znet.OnDestroy(); }
+        znet = Host.Join("dedicated", _game.World, null, null, 0);
+        try
+        {
+            string again = _game.Printed(() => _game.FramesUntil(znet, () => false, 17));
+            Assert.Contains("base map: cached 256² PNG", again);
+            Assert.DoesNotContain("base map: rendering", again);
+        }
+        finally { znet.OnDestroy(); }
+    }
+
+    [Fact]
+    public void ChestScanSumsThePlayerBuiltContainersIntoAValidMessage()
+    {
+        var znet = Host.Join("dedicated", _game.World, null, null, 0);
+        try
+        {
+            var scanner = ChestScanner.Create(PluginConfig.ChestsStacksPerTick.Value, PluginConfig.ChestsIncludeVehicles.Value,
+                new HashSet<string>(PluginConfig.ChestsExcludePrefabs.Value.Split(',')), new HashSet<string>());
+            scanner.Begin(DateTime.UtcNow);
+            ChestScanner.Result result = null;
+            while (result == null) result = scanner.Tick();
+            Assert.Equal(1, result.Creator0); // the unclaimed chest
+            var message = ContainersBuilder.Build(Header(), result.Containers, out _);
+            Assert.True(Enricher.Seal(message, "srv1").Ok);
+            var chests = message.Containers.Where(c => c.Prefab == "piece_chest_wood").ToList();
+            Assert.Equal(2, chests.Count);
+            Assert.Equal(80, chests.SelectMany(c => c.Items).Where(i => i.Prefab == "Wood").Sum(i => i.Stack));
+            Assert.True(message.Containers.Single(c => c.Prefab == "Cart").Vehicle);
+        }
+        finally { znet.OnDestroy(); }
+    }
+
+    [Fact]
+    public void PortalScanFindsEveryPortalWithItsTag()
+    {
+        var znet = Host.Join("dedicated", _game.World, null, null, 0);
+        try
+        {
+            var scanner = PortalScanner.Create(new HashSet<string>());
+            scanner.Begin(DateTime.UtcNow);
+            PortalScanner.Result result = null;
+            while (result == null) result = scanner.Tick();
+            var message = PortalsBuilder.Build(Header(), result.Portals, out _);
+            Assert.True(Enricher.Seal(message, "srv1").Ok);
+            Assert.Equal(2, message.Portals.Count(p => p.Prefab == "portal_wood" && p.Tag == "home"));
+        }
+        finally { znet.OnDestroy(); }
+    }
+
+    [Fact]
+    public void RecipesExportTellsVanillaFromCustomRecipes()
+    {
+        var export = new RecipesExport();
+        export.Begin(DateTime.UtcNow, "0.219.16");
+        RecipesExport.Result result = null;
+        while (result == null) result = export.Tick();
+        var recipes = result.Message.Recipes.ToDictionary(r => r.Id);
+        Assert.Equal("vanilla", recipes["Recipe_AxeBronze"].Formula);
+        Assert.Equal("custom", recipes["Recipe_HelmetLeather_Modded"].Formula);
+        Assert.Equal(4, result.Message.Processors.Count);
+        Assert.Contains(result.Message.Stations, s => s.Prefab == "piece_workbench" && s.MaxLevel == 2);
+        result.Message.ServerId = "srv1";
+        Assert.Empty(Validator.Validate(result.Message));
+    }
+
+    [Fact]
+    public void ChestDiagnosticDumpLogsOnlyWhenSwitchedOn()
+    {
+        var znet = Host.Join("dedicated", _game.World, null, null, 0);
+        try
+        {
+            string dump = _game.Printed(() =>
+            {
+                for (int i = 0; i < 200; i++) ChestDump.Tick(DateTime.UtcNow.AddMinutes(3));
+            });
+            Assert.Contains("chestdump[r1.c5] Container piece_chest_wood: size=5x2", dump);
+            PluginConfig.ChestsDiagnosticDump.Value = false;
+            string off = _game.Printed(() => { ChestDump.Start(); for (int i = 0; i < 20; i++) ChestDump.Tick(DateTime.UtcNow.AddMinutes(30)); });
+            Assert.DoesNotContain("chestdump", off);
+        }
+        finally { PluginConfig.ChestsDiagnosticDump.Value = true; znet.OnDestroy(); }
+    }
+
+    [Fact]
+    public void UpgradeFormulaIsTheGamesPerQualityRule()
+    {
+        Assert.Equal(1, UpgradeFormula.StationLevel(0, 1));
+        Assert.Equal(4, UpgradeFormula.StationLevel(2, 3));
+        Assert.Equal(5, UpgradeFormula.Amount("0.219.16", 5, 2, false, 1));
+        Assert.Equal(0, UpgradeFormula.Amount("0.219.16", 5, 2, true, 1));
+        Assert.Equal(6, UpgradeFormula.Amount("0.219.16", 5, 2, false, 4));
+    }
+}
