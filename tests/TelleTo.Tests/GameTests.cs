@@ -20,6 +20,7 @@ public sealed class GameFixture : IDisposable
     public readonly string Root = Path.Combine(Path.GetTempPath(), "telleto-game-" + Guid.NewGuid().ToString("N"));
     public readonly string Store;
     public readonly JObject World;
+    public readonly string WorldFile;
     public readonly StringWriter Output = new StringWriter();
     private readonly HttpListener _calrevik = new HttpListener();
 
@@ -44,7 +45,8 @@ public sealed class GameFixture : IDisposable
         Host.Start(Root, plugins);
         string repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "TelleTo.sln"))) repo = Path.GetDirectoryName(repo);
-        World = global::World.Load(Path.Combine(repo, "stubs", "ValheimStandIn", "world.json"));
+        WorldFile = Path.Combine(repo, "stubs", "ValheimStandIn", "world.json");
+        World = global::World.Load(WorldFile);
         new Terminal().InitTerminal();
     }
 
@@ -153,10 +155,12 @@ public class PluginTests
     [Fact]
     public void ListenHostUploadsCharacterWithDeathMapAndItemsThenFlushesAtLogout()
     {
+        if (Directory.Exists(Path.Combine(_game.Store, "messages"))) Directory.Delete(Path.Combine(_game.Store, "messages"), true);
         var znet = Host.Join("host", _game.World, "Ragna", null, 0);
         try
         {
-            Assert.True(_game.FramesUntil(znet, () => _game.Stored("items") != null, 20), "items export after needItems");
+            Assert.Contains("items export started", _game.Command("rlvl export items"));
+            Assert.True(_game.FramesUntil(znet, () => _game.Stored("items") != null, 20), "items export on demand");
             JObject items = _game.Stored("items");
             Assert.Contains(items["items"], i => (string)i["prefab"] == "Wood" && (string)i["name"] == "Wood");
             Assert.True(File.Exists(Path.Combine(_game.Store, "blobs", (string)items["atlas"]["sha256"] + ".png")));
@@ -293,5 +297,36 @@ public class ServerJobTests
         Assert.Equal(5, UpgradeFormula.Amount("0.219.16", 5, 2, false, 1));
         Assert.Equal(0, UpgradeFormula.Amount("0.219.16", 5, 2, true, 1));
         Assert.Equal(6, UpgradeFormula.Amount("0.219.16", 5, 2, false, 4));
+    }
+}
+
+[Collection("game")]
+public class ClientProcessTests
+{
+    private readonly GameFixture _game;
+    public ClientProcessTests(GameFixture game) { _game = game; }
+
+    [Fact]
+    public void AClientOverLoopbackSendsHelloCharacterAndThePieceAtlasAndTheServerResendsRecipesWithIcons()
+    {
+        ZNet znet = null;
+        string started = _game.Printed(() => znet = Host.Join("dedicated", _game.World, null, null, 0));
+        string port = started.Split("listening on 127.0.0.1:")[1].Split('\n')[0].Trim();
+        // The stand-in's own build output, which holds plugins/ (same configuration as this test).
+        string host = Path.Combine(Path.GetDirectoryName(_game.WorldFile), Path.GetRelativePath(
+            Path.Combine(Path.GetDirectoryName(_game.WorldFile), "..", "..", "tests", "TelleTo.Tests"), AppContext.BaseDirectory));
+        var client = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(host, "ValheimStandIn.dll")}\" --client 127.0.0.1:{port} --world \"{_game.WorldFile}\" --root \"{Path.Combine(_game.Root, "client")}\"")
+        { RedirectStandardInput = true });
+        try
+        {
+            Assert.True(_game.FramesUntil(znet, () => _game.Stored("recipes")?["atlas"] is JObject, 40), "recipes with the piece atlas");
+            client.StandardInput.WriteLine("save");
+            Assert.True(_game.FramesUntil(znet, () => (string)_game.Stored("character")?["character"]?["steamId"] == "76561198000000001", 30));
+            JObject recipes = _game.Stored("recipes");
+            Assert.True(File.Exists(Path.Combine(_game.Store, "blobs", (string)recipes["atlas"]["sha256"] + ".png")));
+            Assert.All(recipes["pieces"], p => Assert.NotNull(p["icon"]));
+        }
+        finally { client.StandardInput.Close(); client.WaitForExit(10000); znet.OnDestroy(); }
     }
 }
