@@ -47,12 +47,10 @@ public sealed class ZPackage
     public byte[] GetArray() => _stream.ToArray();
     public int GetPos() => (int)_stream.Position;
     public int Size() => (int)_stream.Length;
-    public void SetPos(int pos) => _stream.Position = pos;
 }
 
 public struct ZDOID : IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = default;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public long UserID { get; }
     public uint ID { get; }

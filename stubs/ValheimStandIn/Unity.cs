@@ -136,10 +136,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-    }
+    public static class Debug { }
 
     public enum TextureFormat { RGBA32 }
     public enum RenderTextureFormat { ARGB32 }
