@@ -226,7 +226,6 @@ public sealed class ObjectDB
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(g => g.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(g => g.name.GetStableHashCode() == hash);
     public GameObject GetItemPrefab(ItemDrop.ItemData.SharedData shared) => m_items.FirstOrDefault(g => g.GetComponent<ItemDrop>().m_itemData.m_shared == shared);
 }
 
