@@ -179,12 +179,18 @@ public sealed class ZSocket : ISocket
         catch (Exception) { Closed = true; }
     }
 
+    /// <summary>Like the game's: to a connection that has closed nothing is delivered and nothing is thrown.</summary>
     public void Send(byte[] frame)
     {
         lock (_stream)
         {
-            _stream.Write(BitConverter.GetBytes(frame.Length));
-            _stream.Write(frame);
+            if (Closed) return;
+            try
+            {
+                _stream.Write(BitConverter.GetBytes(frame.Length));
+                _stream.Write(frame);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException) { Closed = true; }
         }
     }
 
