@@ -298,7 +298,7 @@ namespace TelleTo.Contract
                 {
                     // An extra row that duplicates a vanilla row, repeats another, or
                     // leaves the grid is as invalid as a row past the vanilla four that is missing.
-                    var seen = new HashSet<int>();
+                    var seen = new HashSet<double>();
                     // Once any row is bad, the total-count check below is skipped. That way one
                     // bad row does not also produce a misleading "must list every row" issue.
                     var lenient = false;
@@ -312,7 +312,8 @@ namespace TelleTo.Contract
                             lenient = true;
                             continue;
                         }
-                        var y = (int)(JToken)yValue;
+                        // Read as double: a y past the int range was reported by Int and is outside the grid.
+                        var y = (double)(JToken)yValue;
                         // Checks are ordered vanilla row, then outside the grid, then duplicate.
                         // Because the conditions short-circuit, only rows that pass the first two
                         // are added to seen. A row is never both reported and counted.
@@ -1338,9 +1339,9 @@ namespace TelleTo.Contract
             switch (t.Type)
             {
                 case JTokenType.Integer:
-                    // Integer tokens are widened to double, which is exact up to 2^53. Every bound
-                    // used here is far below that.
-                    v = (long)t;
+                    // Integer tokens are read as double, which is exact up to 2^53. Every bound
+                    // used here is far below that, and a larger integer still fails the range check.
+                    v = (double)t;
                     return true;
                 case JTokenType.Float:
                     v = (double)t;

@@ -246,7 +246,7 @@ public static class Validator
 
             if (gridOk && extras != null)
             {
-                var ys = new HashSet<int>();
+                var ys = new HashSet<double>();
                 var anyBad = false;
                 for (var i = 0; i < extras.Count; i++)
                 {
@@ -256,7 +256,8 @@ public static class Validator
                     // Here it only suppresses the count check.
                     if (yv == null || yv.Type != JTokenType.Integer) { anyBad = true; continue; }
 
-                    var v = (int)(JToken)yv;
+                    // Read as double: a y past the int range was reported above and lands outside the grid here.
+                    var v = (double)(JToken)yv;
                     var bad = v < 4 ? "row is a vanilla row"
                             : v >= height ? "row outside grid"
                             : !ys.Add(v) ? "duplicate row"
@@ -1153,9 +1154,9 @@ public static class Validator
     {
         v = 0;
         if (t == null) return false;
-        // Integer tokens go through long and float tokens through double, so both are
-        // range-checked as double.
-        if (t.Type == JTokenType.Integer) { v = (long)t; return true; }
+        // Integer and float tokens are both read as double, so an integer past the 64-bit range is
+        // range-checked too.
+        if (t.Type == JTokenType.Integer) { v = (double)t; return true; }
         if (t.Type == JTokenType.Float)
         {
             v = (double)t;
