@@ -169,7 +169,7 @@ namespace TelleTo.Core
                 // A process is kept only if its processor survived the processor pass and its
                 // output prefab is valid.
                 if (processor == null || output == null || !processors.ContainsKey(processor)) { r.DroppedProcesses++; continue; }
-                List<PrefabAmount> inputs = Inputs(p.Inputs);
+                List<PrefabAmount> inputs = Inputs(p.Inputs, r);
                 // Inputs are cleaned and merged first, so a process whose inputs are all invalid
                 // has none left and is dropped.
                 if (inputs.Count == 0) { r.DroppedProcesses++; continue; }
@@ -335,14 +335,14 @@ namespace TelleTo.Core
         /// Invalid inputs are skipped and repeats are summed. New objects are built, so the
         /// caller's entries stay untouched.
         /// </summary>
-        static List<PrefabAmount> Inputs(List<PrefabAmount> raw)
+        static List<PrefabAmount> Inputs(List<PrefabAmount> raw, RecipesReport r)
         {
             List<PrefabAmount> res = new List<PrefabAmount>();
             Dictionary<string, PrefabAmount> seen = new Dictionary<string, PrefabAmount>(StringComparer.Ordinal);
             foreach (PrefabAmount x in raw ?? new List<PrefabAmount>())
             {
                 string prefab = x == null ? null : Names.Prefab(x.Prefab);
-                if (prefab == null) continue;
+                if (prefab == null) { r.DroppedInputs++; continue; }
                 // Inputs stay at least 1, unlike resources, which may be 0.
                 if (seen.TryGetValue(prefab, out PrefabAmount dup)) { dup.Amount = Names.Clamp((long)dup.Amount + x.Amount, 1, 10000); continue; }
                 PrefabAmount d = new PrefabAmount { Prefab = prefab, Amount = Names.Clamp(x.Amount, 1, 10000) };

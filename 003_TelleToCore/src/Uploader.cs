@@ -85,9 +85,9 @@ public sealed class Uploader
                 return; // still waiting
             var task = _inflight;
             _inflight = null;
-            // A faulted task becomes status 0, which OnResult sends down the exponential-backoff
-            // branch like a network error.
-            var result = task.IsFaulted
+            // A faulted or cancelled task becomes status 0, which OnResult sends down the
+            // exponential-backoff branch like a network error.
+            var result = task.IsFaulted || task.IsCanceled
                 ? new UploadResult { StatusCode = 0, Code = "fault", Message = task.Exception?.GetBaseException().Message }
                 : task.Result;
             OnResult(result, nowUtc);
