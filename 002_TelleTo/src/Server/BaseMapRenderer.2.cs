@@ -32,8 +32,8 @@ namespace TelleTo.Server
         private byte[] _rgba;       // non-null while sampling
         private int _nextRow;
         /// <summary>
-        /// The encoder thread writes _png and _encodeError, and the main thread reads them only
-        /// after IsAlive turns false.
+        /// The encoder thread writes _png and _encodeError (Begin clears the error before a render),
+        /// and the main thread reads them only after IsAlive turns false.
         /// </summary>
         private Thread _encoder;    // non-null while encoding the finished buffer
         private byte[] _png;
@@ -102,6 +102,7 @@ namespace TelleTo.Server
             // Four bytes per pixel for RGBA; at the default 2048, that is 16 MiB (16777216 bytes).
             _rgba = new byte[_size * _size * 4];
             _nextRow = 0;
+            _encodeError = null;
             _sw = Stopwatch.StartNew();
             Log.Info("base map: rendering " + _size + "² at " + _pixel + " m/px, " +
                      _rowsPerTick + " rows per tick");

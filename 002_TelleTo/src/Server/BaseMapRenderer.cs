@@ -89,6 +89,7 @@ namespace TelleTo.Server
             // is 67,108,864.
             _rgba = new byte[_size * _size * 4];   // top-down, one row per sampled row
             _nextRow = 0;
+            _encodeError = null;
             _sw = Stopwatch.StartNew();
             Log.Info(string.Format("base map: rendering {0}² at {1} m/px, {2} rows per tick",
                 _size, _pixel, _rowsPerTick));
@@ -132,8 +133,8 @@ namespace TelleTo.Server
                 {
                     try
                     {
-                        // _png and _encodeError are written only by this thread and read only
-                        // after IsAlive turns false.
+                        // _png and _encodeError are written by this thread (Begin only clears the
+                        // error before a render) and read only after IsAlive turns false.
                         _png = Contract.Png.EncodeRgba(rgba, _size, _size);
                     }
                     catch (Exception e)

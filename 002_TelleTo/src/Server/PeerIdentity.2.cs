@@ -119,7 +119,7 @@ namespace TelleTo.Server
             // authorises the host's own items-export exchange.
             f.IsAdmin = true;
             Player me = Player.m_localPlayer;
-            if (me != null) f.PlayerId = me.GetPlayerID();
+            if (me != null && me.GetPlayerID() != 0) f.PlayerId = me.GetPlayerID();
             f.SeenUtc = DateTime.UtcNow;
             // The self entry is refreshed on every call, so its SeenUtc never goes stale while the
             // host keeps sending.

@@ -108,7 +108,7 @@ namespace TelleTo.Server
             f.HostName = "self";
             f.IsAdmin = true;
             Player p = Player.m_localPlayer;
-            if (p != null) f.PlayerId = p.GetPlayerID();
+            if (p != null && p.GetPlayerID() != 0) f.PlayerId = p.GetPlayerID();
             // Like any entry it expires after Ttl unless Self runs again. RefreshAll only stamps
             // the ready peers it lists.
             f.SeenUtc = DateTime.UtcNow;

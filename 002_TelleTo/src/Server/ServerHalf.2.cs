@@ -82,6 +82,7 @@ namespace TelleTo.Server
             try
             {
                 _spool = new Spool(SpoolDirectory);
+                if (_client != null) _client.Dispose();
                 _client = new CalreVikClient(
                     new ClientSettings
                     {

@@ -115,6 +115,7 @@ namespace TelleTo.Server
             try
             {
                 _spool = new Spool(SpoolDirectory);
+                _client?.Dispose();
                 _client = new CalreVikClient(new ClientSettings
                 {
                     BaseUrl = PluginConfig.BaseUrl.Value,
