@@ -41,7 +41,7 @@ public static class Validator
     /// </summary>
     private static readonly Regex IconFile = new(@"^[A-Za-z0-9_.-]{1,100}\.png\z", RegexOptions.CultureInvariant);
     /// <summary>
-    /// The data must open with the fixed prefix named in the issue text and use the standard base64
+    /// The data must open with "H4sI", the base64 of a gzip header, and use the standard base64
     /// alphabet, with at most two '=' and only at the end. Length rules are checked separately.
     /// </summary>
     private static readonly Regex BitmapData = new(@"^H4sI[A-Za-z0-9+/]*={0,2}\z", RegexOptions.CultureInvariant);
@@ -50,16 +50,15 @@ public static class Validator
     /// The SteamId pattern only fixes 17 digits with no leading zero. This value adds the lower
     /// bound that SteamId64 checks.
     /// </summary>
-    private static readonly BigInteger SteamMin = BigInteger.Parse("76561197960265728", CultureInfo.InvariantCulture);
+    private static readonly BigInteger SteamMin = BigInteger.Parse(Caps.SteamId64Min, CultureInfo.InvariantCulture);
     /// <summary>
     /// These bounds are BigInteger so that 19-digit strings past the long range, such as
     /// 9999999999999999999, compare without overflow.
     /// </summary>
-    private static readonly BigInteger I64Min = BigInteger.Parse("-9223372036854775808", CultureInfo.InvariantCulture);
-    private static readonly BigInteger I64Max = BigInteger.Parse("9223372036854775807", CultureInfo.InvariantCulture);
+    private static readonly BigInteger I64Min = BigInteger.Parse(Caps.Int64Min, CultureInfo.InvariantCulture);
+    private static readonly BigInteger I64Max = BigInteger.Parse(Caps.Int64Max, CultureInfo.InvariantCulture);
 
     private static readonly string[] HeaderKeys = { "schemaVersion", "serverId", "capturedAt", "gameVersion", "modVersion", "kind" };
-    private static readonly string[] ContainerPrivacy = { "public", "private", "group" };
     private static readonly string[] ProcessorTypes = { "smelter", "fermenter", "cooking", "incinerator" };
     private static readonly string[] Formulas = { "vanilla", "custom" };
 
@@ -137,7 +136,7 @@ public static class Validator
             // The longest accepted form is yyyy-MM-ddTHH:mm:ss.fffZ, which is 24 characters, so a
             // fourth fractional digit trips this. It is reported alongside the format check, not
             // instead of it.
-            if (at.Length > 24)
+            if (at.Length > Caps.TimestampMaxChars)
                 issues.Add(new ValidationIssue("capturedAt", "too_big", "at most 3 fractional digits"));
         }
 
@@ -169,7 +168,7 @@ public static class Validator
             Str(ch, "worldName", "character", issues, 1, 64, null);
         }
 
-        if (Arr(o, "equipment", "", issues, 0, 32, out var equipment))
+        if (Arr(o, "equipment", "", issues, 0, Caps.EquipmentMax, out var equipment))
         {
             var slots = new HashSet<string>();
             for (var i = 0; i < equipment.Count; i++)
@@ -197,10 +196,10 @@ public static class Validator
                 Keys(grid, "inventory.grid", issues, "width", "height", "extraRows");
                 // The non-short-circuiting & runs both checks, so a bad width does not hide a bad
                 // height, and both out values are assigned before gridOk is read.
-                gridOk = Int(grid, "width", "inventory.grid", issues, 1, 32, out width)
-                       & Int(grid, "height", "inventory.grid", issues, 1, 32, out height);
+                gridOk = Int(grid, "width", "inventory.grid", issues, 1, Caps.GridEdgeMax, out width)
+                       & Int(grid, "height", "inventory.grid", issues, 1, Caps.GridEdgeMax, out height);
 
-                if (Arr(grid, "extraRows", "inventory.grid", issues, 0, 32, out extras))
+                if (Arr(grid, "extraRows", "inventory.grid", issues, 0, Caps.GridEdgeMax, out extras))
                 {
                     var extrasBad = false;
                     for (var i = 0; i < extras.Count; i++)
@@ -217,7 +216,7 @@ public static class Validator
                 }
             }
 
-            if (Arr(inv, "items", "inventory", issues, 0, 512, out var items))
+            if (Arr(inv, "items", "inventory", issues, 0, Caps.InventoryItemsMax, out var items))
             {
                 var slotsSeen = new HashSet<string>();
                 for (var i = 0; i < items.Count; i++)
@@ -258,7 +257,7 @@ public static class Validator
 
                     // Read as double: a y past the int range was reported above and lands outside the grid here.
                     var v = (double)(JToken)yv;
-                    var bad = v < 4 ? "row is a vanilla row"
+                    var bad = v < Caps.VanillaRows ? "row is a vanilla row"
                             : v >= height ? "row outside grid"
                             : !ys.Add(v) ? "duplicate row"
                             : null;
@@ -271,7 +270,7 @@ public static class Validator
 
                 // Rows 0 to 3 are the vanilla ones, so every row from 4 up to height-1 must be
                 // listed exactly once. With height 6 that is rows 4 and 5, so two entries.
-                var expected = Math.Max(0, height - 4);
+                var expected = Math.Max(0, height - Caps.VanillaRows);
                 // The count check is skipped once any row was rejected, so one bad row yields its
                 // own issue and not a count mismatch as well.
                 if (!anyBad && extras.Count != expected)
@@ -279,7 +278,7 @@ public static class Validator
             }
         }
 
-        if (Arr(o, "skills", "", issues, 0, 128, out var skills))
+        if (Arr(o, "skills", "", issues, 0, Caps.SkillsMax, out var skills))
         {
             var seen = new HashSet<string>();
             for (var i = 0; i < skills.Count; i++)
@@ -295,22 +294,22 @@ public static class Validator
             }
         }
 
-        PrefabList(o, "trophies", "", issues, 1024);
-        PrefabList(o, "knownItems", "", issues, 8192);
-        PrefabList(o, "knownRecipes", "", issues, 8192);
+        PrefabList(o, "trophies", "", issues, Caps.TrophiesMax);
+        PrefabList(o, "knownItems", "", issues, Caps.KnownMax);
+        PrefabList(o, "knownRecipes", "", issues, Caps.KnownMax);
 
         Deaths(o, issues);
 
         // deathCount is optional, but when present it must be a whole number from 0 to 1000000.
         if (o["deathCount"] != null)
-            Int(o, "deathCount", "", issues, 0, 1000000, out _);
+            Int(o, "deathCount", "", issues, 0, Caps.DeathCountMax, out _);
     }
 
     private static void Deaths(JObject o, List<ValidationIssue> issues)
     {
         // deaths is optional, and when absent there are no death checks and no issue.
         if (o["deaths"] == null) return;
-        if (!Arr(o, "deaths", "", issues, 0, 200, out var deaths)) return;
+        if (!Arr(o, "deaths", "", issues, 0, Caps.DeathsMax, out var deaths)) return;
 
         // capturedAt must pass both the MessageJson parser and the strict parser below before any
         // death is compared with it.
@@ -331,8 +330,8 @@ public static class Validator
 
             Keys(d, path, issues, "worldUid", "x", "z", "at");
             Int64Str(d, "worldUid", path, issues);
-            Num(d, "x", path, issues, -32768, 32768);
-            Num(d, "z", path, issues, -32768, 32768);
+            Num(d, "x", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax);
+            Num(d, "z", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax);
 
             if (!Str(d, "at", path, issues, 1, null, null, out var at)) continue;
 
@@ -341,7 +340,7 @@ public static class Validator
             if (!atOk)
                 issues.Add(new ValidationIssue(path + ".at", "invalid_format", "ISO-8601 UTC with Z"));
 
-            if (at.Length > 24)
+            if (at.Length > Caps.TimestampMaxChars)
                 issues.Add(new ValidationIssue(path + ".at", "too_big", "at most 3 fractional digits"));
 
             // Duplicates are found by exact text, compared ordinally. Two spellings of one
@@ -423,7 +422,7 @@ public static class Validator
             Keys(grid, "grid", issues, "textureSize", "pixelSizeMetres");
             // textureOk gates every size cross-check below. While it is false, -1 is passed so
             // Bitmap skips its comparison.
-            textureOk = Int(grid, "textureSize", "grid", issues, 64, 4096, out gridSize);
+            textureOk = Int(grid, "textureSize", "grid", issues, Caps.BitmapEdgeMin, Caps.BitmapEdgeMax, out gridSize);
             // double.Epsilon as the minimum makes zero fail while any positive value passes.
             Num(grid, "pixelSizeMetres", "grid", issues, double.Epsilon, 256);
         }
@@ -438,7 +437,7 @@ public static class Validator
         else if (shared.Type is not JTokenType.Null && ObjAt(shared, "sharedExplored", issues, out var sharedBitmap))
             Bitmap(sharedBitmap, "sharedExplored", issues, textureOk ? gridSize : -1);
 
-        if (Arr(o, "pins", "", issues, 0, 2000, out var pins))
+        if (Arr(o, "pins", "", issues, 0, Caps.PinsMax, out var pins))
         {
             for (var i = 0; i < pins.Count; i++)
             {
@@ -447,8 +446,8 @@ public static class Validator
                 Keys(p, path, issues, "type", "label", "x", "z", "checked", "shared");
                 Str(p, "type", path, issues, 0, null, PinType);
                 Str(p, "label", path, issues, 0, 64, null);
-                Num(p, "x", path, issues, -32768, 32768);
-                Num(p, "z", path, issues, -32768, 32768);
+                Num(p, "x", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax);
+                Num(p, "z", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax);
                 Bool(p, "checked", path, issues);
                 Bool(p, "shared", path, issues);
             }
@@ -475,18 +474,18 @@ public static class Validator
     private static void Bitmap(JObject b, string path, List<ValidationIssue> issues, int textureSize)
     {
         Keys(b, path, issues, "encoding", "width", "height", "data");
-        Literal(b, "encoding", path, issues, "gzip+base64-bitset-lsb0");
+        Literal(b, "encoding", path, issues, ExploredBitmap.EncodingName);
         // Width and height are validated independently. The data-size ceiling and the size match
         // need both to be valid.
-        var sizeOk = Int(b, "width", path, issues, 64, 4096, out var bw);
-        var heightOk = Int(b, "height", path, issues, 64, 4096, out var bh);
+        var sizeOk = Int(b, "width", path, issues, Caps.BitmapEdgeMin, Caps.BitmapEdgeMax, out var bw);
+        var heightOk = Int(b, "height", path, issues, Caps.BitmapEdgeMin, Caps.BitmapEdgeMax, out var bh);
 
         if (Str(b, "data", path, issues, 0, null, null, out var data))
         {
             var dp = path + ".data";
             // Each data rule is reported on its own, so one bad string can yield several issues.
-            if (data.Length < 28) issues.Add(new ValidationIssue(dp, "too_small", "at least 28 chars"));
-            if (data.Length > 3000000) issues.Add(new ValidationIssue(dp, "too_big", "at most 3000000 chars"));
+            if (data.Length < Caps.BitmapDataMinChars) issues.Add(new ValidationIssue(dp, "too_small", $"at least {Caps.BitmapDataMinChars} chars"));
+            if (data.Length > Caps.BitmapDataMaxChars) issues.Add(new ValidationIssue(dp, "too_big", $"at most {Caps.BitmapDataMaxChars} chars"));
             if (!BitmapData.IsMatch(data)) issues.Add(new ValidationIssue(dp, "invalid_format", "one gzip member (H4sI…), standard base64"));
             if (data.Length % 4 != 0) issues.Add(new ValidationIssue(dp, "custom", "base64 length must be a multiple of 4"));
             if (sizeOk && heightOk && data.Length > Caps.BitmapMaxDataChars(bw, bh))
@@ -505,10 +504,10 @@ public static class Validator
         // byteLength or contentType do not change it.
         Keys(b, path, issues, "sha256", "byteLength", "contentType", "width", "height");
         Str(b, "sha256", path, issues, 0, null, Sha256);
-        Int(b, "byteLength", path, issues, 1, 16777216, out _);
+        Int(b, "byteLength", path, issues, 1, Caps.BinaryMaxBytes, out _);
         Literal(b, "contentType", path, issues, "image/png");
-        var okW = Int(b, "width", path, issues, 1, 16384, out w);
-        var okH = Int(b, "height", path, issues, 1, 16384, out h);
+        var okW = Int(b, "width", path, issues, 1, Caps.BinaryEdgeMax, out w);
+        var okH = Int(b, "height", path, issues, 1, Caps.BinaryEdgeMax, out h);
         return okW && okH;
     }
 
@@ -529,7 +528,7 @@ public static class Validator
             hasAtlas = BinaryRef(atlasRef, "atlas", issues, out aw, out ah);
 
         // An invalid items array returns before the atlas cross-check at the end.
-        if (!Arr(o, "items", "", issues, 1, 10000, out var items)) return;
+        if (!Arr(o, "items", "", issues, Caps.ItemExportMin, Caps.ItemExportMax, out var items)) return;
 
         var prefabs = new HashSet<string>();
         var atlasIconUsed = false;
@@ -606,7 +605,7 @@ public static class Validator
         Header(o, issues);
         Int64Str(o, "worldUid", "", issues);
 
-        if (Arr(o, "containers", "", issues, 0, 4096, out var containers))
+        if (Arr(o, "containers", "", issues, 0, Caps.ContainersMax, out var containers))
         {
             var identities = new HashSet<string>(StringComparer.Ordinal);
             var itemTotal = 0;
@@ -620,9 +619,9 @@ public static class Validator
                     "slots", "usedSlots", "unreadable", "omittedEntries", "items");
 
                 var gotPrefab = Str(c, "prefab", path, issues, 0, null, Prefab, out var prefab);
-                var gotX = Num(c, "x", path, issues, -32768, 32768, out var x);
-                var gotY = Num(c, "y", path, issues, -32768, 32768, out var y);
-                var gotZ = Num(c, "z", path, issues, -32768, 32768, out var z);
+                var gotX = Num(c, "x", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax, out var x);
+                var gotY = Num(c, "y", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax, out var y);
+                var gotZ = Num(c, "z", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax, out var z);
                 var gotCreator = Int64Str(c, "creatorPlayerId", path, issues, out var creator);
 
                 if (gotCreator && creator == "0")
@@ -633,14 +632,14 @@ public static class Validator
                     gotCreator = false;
                 }
 
-                Enum(c, "privacy", path, issues, ContainerPrivacy, out _);
+                Enum(c, "privacy", path, issues, ContainerPrivacy.All, out _);
                 Bool(c, "vehicle", path, issues);
-                var gotSlots = Int(c, "slots", path, issues, 1, 4096, out var slots);
-                var gotUsed = Int(c, "usedSlots", path, issues, 0, 4096, out var used);
+                var gotSlots = Int(c, "slots", path, issues, 1, Caps.ContainerSlotsMax, out var slots);
+                var gotUsed = Int(c, "usedSlots", path, issues, 0, Caps.ContainerSlotsMax, out var used);
                 var gotUnreadable = Bool(c, "unreadable", path, issues, out var unreadable);
                 Int(c, "omittedEntries", path, issues, 0, 100000000, out _);
 
-                if (Arr(c, "items", path, issues, 0, 256, out var items))
+                if (Arr(c, "items", path, issues, 0, Caps.ContainerItemsMax, out var items))
                 {
                     // Every entry of an items array counts toward the 50000 total, including
                     // entries past the 256 cap and non-objects.
@@ -686,8 +685,8 @@ public static class Validator
                     issues.Add(new ValidationIssue(path, "custom", "duplicate container (prefab, position, creator)"));
             }
 
-            if (itemTotal > 50000)
-                issues.Add(new ValidationIssue("containers", "too_big", $"items summed over all containers exceed {50000}"));
+            if (itemTotal > Caps.ContainerEntriesMax)
+                issues.Add(new ValidationIssue("containers", "too_big", $"items summed over all containers exceed {Caps.ContainerEntriesMax}"));
         }
 
         Int(o, "omittedShared", "", issues, 0, 1000000, out _);
@@ -700,7 +699,7 @@ public static class Validator
         Header(o, issues);
         Int64Str(o, "worldUid", "", issues);
 
-        if (Arr(o, "portals", "", issues, 0, 4096, out var portals))
+        if (Arr(o, "portals", "", issues, 0, Caps.PortalsMax, out var portals))
         {
             var identities = new HashSet<string>(StringComparer.Ordinal);
 
@@ -712,8 +711,8 @@ public static class Validator
                 Keys(p, path, issues, "prefab", "x", "y", "z", "tag");
 
                 var gotPrefab = Str(p, "prefab", path, issues, 0, null, Prefab, out var prefab);
-                var gotX = Num(p, "x", path, issues, -32768, 32768, out var x);
-                var gotZ = Num(p, "z", path, issues, -32768, 32768, out var z);
+                var gotX = Num(p, "x", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax, out var x);
+                var gotZ = Num(p, "z", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax, out var z);
 
                 // y stays null when the field is missing or invalid, which keeps the portal out of
                 // the duplicate check. A JSON null y is keyed as the text "null", so two null-y
@@ -724,10 +723,10 @@ public static class Validator
                     issues.Add(new ValidationIssue(path + ".y", "invalid_type", "required (nullable)"));
                 else if (yv.Type is JTokenType.Null)
                     y = "null";
-                else if (Num(p, "y", path, issues, -32768, 32768, out var yn))
+                else if (Num(p, "y", path, issues, -Caps.WorldCoordMax, Caps.WorldCoordMax, out var yn))
                     y = Coord(yn);
 
-                Str(p, "tag", path, issues, 0, 64, null);
+                Str(p, "tag", path, issues, 0, Caps.PortalTagMaxChars, null);
 
                 if (gotPrefab && gotX && gotZ && y != null
                     && !identities.Add(prefab + "|" + Coord(x) + "|" + y + "|" + Coord(z)))
@@ -765,7 +764,7 @@ public static class Validator
         var stations = new HashSet<string>();
         // If stations is missing or not an array, this set stays empty and every non-null station
         // reference below is reported unknown.
-        if (Arr(o, "stations", "", issues, 0, 256, out var stationsArr))
+        if (Arr(o, "stations", "", issues, 0, Caps.StationsMax, out var stationsArr))
         {
             for (var i = 0; i < stationsArr.Count; i++)
             {
@@ -777,14 +776,14 @@ public static class Validator
                 if (Str(s, "prefab", path, issues, 0, null, Prefab, out var prefab) && !stations.Add(prefab))
                     issues.Add(new ValidationIssue(path + ".prefab", "custom", "duplicate stations prefab"));
                 Str(s, "name", path, issues, 1, 96, null);
-                Int(s, "maxLevel", path, issues, 1, 20, out _);
+                Int(s, "maxLevel", path, issues, 1, Caps.StationLevelMax, out _);
                 Bool(s, "stackableExtension", path, issues);
                 OptionalBool(s, "upgrader", path, issues);
                 AtlasIcon(s, path, issues, atlasCheck);
             }
         }
 
-        if (Arr(o, "recipes", "", issues, 0, 4096, out var recipes))
+        if (Arr(o, "recipes", "", issues, 0, Caps.RecipesMax, out var recipes))
         {
             var ids = new HashSet<string>();
             for (var i = 0; i < recipes.Count; i++)
@@ -802,7 +801,7 @@ public static class Validator
                 Bool(r, "enabled", path, issues);
                 StationRef(r, "station", path, issues, stations);
                 StationRef(r, "repairStation", path, issues, stations);
-                Int(r, "minStationLevel", path, issues, 0, 20, out _);
+                Int(r, "minStationLevel", path, issues, 0, Caps.StationLevelMax, out _);
                 Bool(r, "upgradeOnly", path, issues);
                 Bool(r, "anyOneOf", path, issues);
                 Num(r, "qualityResultAmountMultiplier", path, issues, 0, 100);
@@ -813,7 +812,7 @@ public static class Validator
             }
         }
 
-        if (Arr(o, "pieces", "", issues, 0, 4096, out var pieces))
+        if (Arr(o, "pieces", "", issues, 0, Caps.PiecesMax, out var pieces))
         {
             var ids = new HashSet<string>();
             for (var i = 0; i < pieces.Count; i++)
@@ -835,7 +834,7 @@ public static class Validator
         }
 
         var processors = new HashSet<string>();
-        if (Arr(o, "processors", "", issues, 0, 256, out var processorsArr))
+        if (Arr(o, "processors", "", issues, 0, Caps.ProcessorsMax, out var processorsArr))
         {
             for (var i = 0; i < processorsArr.Count; i++)
             {
@@ -868,7 +867,7 @@ public static class Validator
             }
         }
 
-        if (Arr(o, "processes", "", issues, 0, 2048, out var processes))
+        if (Arr(o, "processes", "", issues, 0, Caps.ProcessesMax, out var processes))
         {
             for (var i = 0; i < processes.Count; i++)
             {
@@ -882,7 +881,7 @@ public static class Validator
                 if (Str(p, "processor", path, issues, 0, null, Prefab, out var proc) && !processors.Contains(proc))
                     issues.Add(new ValidationIssue(path + ".processor", "custom", "unknown processor"));
 
-                if (Arr(p, "inputs", path, issues, 1, 8, out var inputs))
+                if (Arr(p, "inputs", path, issues, 1, Caps.ProcessInputsMax, out var inputs))
                 {
                     // Process inputs count toward the same ceiling as construction resources,
                     // including entries that fail their own checks.
@@ -919,8 +918,8 @@ public static class Validator
 
         // For scale: 4096 recipes with 3 resources each give 12288, which already exceeds the
         // total.
-        if (resources > 12000)
-            issues.Add(new ValidationIssue("", "too_big", $"recipe resources, piece resources and process inputs exceed {12000} in total"));
+        if (resources > Caps.RecipeEntriesMax)
+            issues.Add(new ValidationIssue("", "too_big", $"recipe resources, piece resources and process inputs exceed {Caps.RecipeEntriesMax} in total"));
     }
 
     private static void AtlasIcon(JObject parent, string path, List<ValidationIssue> issues, AtlasCheck atlas)
@@ -956,7 +955,7 @@ public static class Validator
     /// <summary>The construction items of a resource list; <paramref name="recipe"/> adds the per-level ones.</summary>
     private static int Resources(JObject parent, string path, List<ValidationIssue> issues, bool recipe)
     {
-        if (!Arr(parent, "resources", path, issues, 0, 16, out var resources)) return 0;
+        if (!Arr(parent, "resources", path, issues, 0, Caps.RequirementsMax, out var resources)) return 0;
 
         var ids = new HashSet<string>();
         for (var i = 0; i < resources.Count; i++)
@@ -1257,7 +1256,7 @@ public static class Validator
         if (!Str(parent, key, path, issues, 1, null, SteamId, out var value)) return;
         // The pattern already guarantees 17 digits here, so this parse cannot fail.
         if (BigInteger.Parse(value, CultureInfo.InvariantCulture) < SteamMin)
-            issues.Add(new ValidationIssue(Join(path, key), "custom", "SteamID64 must be >= 76561197960265728"));
+            issues.Add(new ValidationIssue(Join(path, key), "custom", "SteamID64 must be >= " + Caps.SteamId64Min));
     }
 
     private static void Int64Str(JObject parent, string key, string path, List<ValidationIssue> issues)
