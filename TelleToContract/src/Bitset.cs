@@ -66,10 +66,10 @@ namespace TelleTo.Contract
             long cells = (long)width * height;
             if (bytes.Length != Caps.BitmapBytes(width, height))
                 throw new ArgumentException("wrong byte count for the mask");
-            var out_ = new bool[cells];
-            for (int i = 0; i < out_.Length; i++)
-                out_[i] = (bytes[i >> 3] & (1 << (i & 7))) != 0;
-            return out_;
+            var unpacked = new bool[cells];
+            for (int i = 0; i < unpacked.Length; i++)
+                unpacked[i] = (bytes[i >> 3] & (1 << (i & 7))) != 0;
+            return unpacked;
         }
 
         /// <summary>Gzip with MTIME and XFL zeroed and OS set to 3, then base64.</summary>

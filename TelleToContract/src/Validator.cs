@@ -256,7 +256,7 @@ public static class Validator
                     if (yv == null || yv.Type != JTokenType.Integer) { anyBad = true; continue; }
 
                     // Read as double: a y past the int range was reported above and lands outside the grid here.
-                    var v = (double)(JToken)yv;
+                    var v = (double)yv;
                     var bad = v < Caps.VanillaRows ? "row is a vanilla row"
                             : v >= height ? "row outside grid"
                             : !ys.Add(v) ? "duplicate row"
