@@ -116,7 +116,7 @@ public static class ContainersBuilder
             var snap = new ContainerSnapshot { Prefab = a.Prefab, X = a.X, Y = a.Y, Z = a.Z, CreatorPlayerId = a.CreatorText,
                                                Privacy = a.Privacy, Vehicle = a.Vehicle, Unreadable = a.AllUnreadable };
             long slots = a.Slots;
-            if (slots > 4096) { slots = 4096; report.SlotsClamped++; }
+            if (slots > Caps.ContainerSlotsMax) { slots = Caps.ContainerSlotsMax; report.SlotsClamped++; }
             // A clamped total of 0 or less still reports at least one slot.
             snap.Slots = (int)Math.Max(1, slots);
             if (!snap.Unreadable)
@@ -127,13 +127,13 @@ public static class ContainersBuilder
                                                    Stack = Names.Clamp(cell.Item3, 1, 1000000000) });
                 // With 300 buckets, the 256 largest amounts are kept (ties by prefab, then
                 // quality) and OmittedEntries is 44.
-                if (items.Count > 256)    // rank by amount, prefab, quality, keep the heaviest
+                if (items.Count > Caps.ContainerItemsMax)    // rank by amount, prefab, quality, keep the heaviest
                 {
                     items.Sort((p, q) => q.Stack != p.Stack ? q.Stack.CompareTo(p.Stack) : CompareStack(p, q));
-                    snap.OmittedEntries = items.Count - 256;
+                    snap.OmittedEntries = items.Count - Caps.ContainerItemsMax;
                     report.ContainersOverEntries++;
                     report.EntriesOmitted += snap.OmittedEntries;
-                    items.RemoveRange(256, items.Count - 256);
+                    items.RemoveRange(Caps.ContainerItemsMax, items.Count - Caps.ContainerItemsMax);
                 }
                 // The re-sort runs after trimming, so the sent order never reflects the ranking by
                 // amount.
@@ -149,7 +149,7 @@ public static class ContainersBuilder
         foreach (ContainerSnapshot c in snaps) total += c.Items.Count;
         // Each removal subtracts its entries, so the loop ends once both caps hold. Vehicles later
         // in sort order go before any fixed container.
-        while (snaps.Count > 4096 || total > 50000)   // over the caps: the last vehicle goes first,
+        while (snaps.Count > Caps.ContainersMax || total > Caps.ContainerEntriesMax)   // over the caps: the last vehicle goes first,
         {                                            // then the last container
             // vehicles runs parallel to snaps. Both must lose the same index.
             int drop = vehicles.LastIndexOf(true);
@@ -197,8 +197,8 @@ public static class ContainersBuilder
         if (double.IsNaN(v) || double.IsInfinity(v)) return 0.0;
         // Midpoints go away from zero: 2.25 becomes 2.3 and -2.25 becomes -2.3.
         double r = Math.Round(v * 10, MidpointRounding.AwayFromZero) / 10;
-        if (r > 32768) r = 32768;
-        if (r < -32768) r = -32768;
+        if (r > Caps.WorldCoordMax) r = Caps.WorldCoordMax;
+        if (r < -Caps.WorldCoordMax) r = -Caps.WorldCoordMax;
         // -0.0 equals 0.0, so this returns +0.0. Otherwise "R" would print "-0" and split a key.
         return r == 0.0 ? 0.0 : r;
     }

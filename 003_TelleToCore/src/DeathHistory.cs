@@ -32,7 +32,7 @@ public static class DeathHistory
         var rec = new DeathRecord { WorldUid = worldUid, X = Coord(x), Z = Coord(z), At = MessageJson.Timestamp(at) };
         // This edits the caller's list in place. Order follows the At text compared ordinally.
         list.Add(rec); SortNewestFirst(list);
-        if (list.Count > 200) list.RemoveRange(200, list.Count - 200);   // keep the newest
+        if (list.Count > Caps.DeathsMax) list.RemoveRange(Caps.DeathsMax, list.Count - Caps.DeathsMax);   // keep the newest
         return rec;
     }
 
@@ -45,18 +45,18 @@ public static class DeathHistory
     {
         if (stored == null || !MessageJson.TryParseTimestamp(capturedAt ?? "", out DateTime cut)) return null;
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        var out_ = new List<DeathRecord>();
+        var copies = new List<DeathRecord>();
         foreach (DeathRecord d in stored)
         {
             // A record stamped exactly at capturedAt is kept. Later ones are held back.
             if (!Usable(d) || !MessageJson.TryParseTimestamp(d.At, out DateTime t) || t > cut) continue;
             if (!seen.Add(d.At)) continue;   // one record per At
             // Copies, so later changes to the stored list never reach a built message.
-            out_.Add(new DeathRecord { WorldUid = d.WorldUid, X = d.X, Z = d.Z, At = d.At });
+            copies.Add(new DeathRecord { WorldUid = d.WorldUid, X = d.X, Z = d.Z, At = d.At });
         }
-        SortNewestFirst(out_);   // the cap drops the oldest, same invariant Record keeps
-        if (out_.Count > 200) out_.RemoveRange(200, out_.Count - 200);
-        return out_.Count == 0 ? null : out_;
+        SortNewestFirst(copies);   // the cap drops the oldest, same invariant Record keeps
+        if (copies.Count > Caps.DeathsMax) copies.RemoveRange(Caps.DeathsMax, copies.Count - Caps.DeathsMax);
+        return copies.Count == 0 ? null : copies;
     }
 
     /// <summary>Removes deaths newer than capturedAt and returns how many, for logging. The rest of the batch is kept.</summary>
@@ -108,14 +108,14 @@ public static class DeathHistory
     static bool Usable(DeathRecord d) => d != null && d.WorldUid != null && Int64.IsMatch(d.WorldUid)
         && long.TryParse(d.WorldUid, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _)
         && d.At != null && !double.IsNaN(d.X) && !double.IsNaN(d.Z)
-        && Math.Abs(d.X) <= 32768 && Math.Abs(d.Z) <= 32768;   // within the contract's coordinate range
+        && Math.Abs(d.X) <= Caps.WorldCoordMax && Math.Abs(d.Z) <= Caps.WorldCoordMax;   // within the contract's coordinate range
 
     /// <summary>Round to 2 dp and clamp into the contract's range.</summary>
     static double Coord(double v)
     {
         if (double.IsNaN(v)) v = 0;
         // The value is clamped before rounding, so infinities become ±32768 and NaN becomes 0.
-        v = Math.Max(-32768, Math.Min(32768, v));
+        v = Math.Max(-Caps.WorldCoordMax, Math.Min(Caps.WorldCoordMax, v));
         return Math.Round(v, 2, MidpointRounding.AwayFromZero);
     }
 

@@ -37,7 +37,7 @@ public sealed class EnrichResult
 /// only when the size matches. Last, it re-validates everything against the wire contract.</summary>
 public static class Enricher
 {
-    public const string PlaceholderSteamId = "76561197960265728";
+    public const string PlaceholderSteamId = Caps.SteamId64Min;
 
     /// <summary>Enrich a kind-tagged JSON message.</summary>
     public static EnrichResult Enrich(JObject msg, EnrichContext ctx)

@@ -1,6 +1,6 @@
 namespace TelleTo.Core;
 
-// Plugin-internal logging sink (00-overview.md §8). It only records, it never affects game logic.
+// Plugin-internal logging sink. It only records, it never affects game logic.
 public interface ILinkLog
 {
     /// <summary>

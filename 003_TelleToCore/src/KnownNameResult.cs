@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using TelleTo.Contract;
-using TelleTo.Core;
 
 namespace TelleTo.Core;
 

@@ -51,9 +51,8 @@ namespace TelleTo.Core
             m.Atlas = new BinaryRef { Sha256 = Str(atlas["sha256"]), ByteLength = (int)(Int(atlas["byteLength"]) ?? 0), ContentType = Str(atlas["contentType"]), Width = (int)(Int(atlas["width"]) ?? 0), Height = (int)(Int(atlas["height"]) ?? 0) };
             if (m.Atlas.Sha256 == null || !Sha256.IsMatch(m.Atlas.Sha256)) { error = "atlas.sha256 is not 64 lowercase hex"; return false; }
             if (m.Atlas.ContentType != "image/png") { error = "atlas.contentType is not image/png"; return false; }
-            // 16777216 bytes is 16 MiB.
-            if (m.Atlas.ByteLength < 1 || m.Atlas.ByteLength > 16777216) { error = "atlas.byteLength out of range"; return false; }
-            if (m.Atlas.Width < 1 || m.Atlas.Width > 16384 || m.Atlas.Height < 1 || m.Atlas.Height > 16384) { error = "atlas size out of range"; return false; }
+            if (m.Atlas.ByteLength < 1 || m.Atlas.ByteLength > Caps.BinaryMaxBytes) { error = "atlas.byteLength out of range"; return false; }
+            if (m.Atlas.Width < 1 || m.Atlas.Width > Caps.BinaryEdgeMax || m.Atlas.Height < 1 || m.Atlas.Height > Caps.BinaryEdgeMax) { error = "atlas size out of range"; return false; }
             JObject icons = root["icons"] as JObject;
             if (icons == null) { error = "icons missing"; return false; }
             // The count is checked before any entry is read, so an oversized file fails rather

@@ -69,10 +69,10 @@ namespace TelleTo.Core
             }
             // The cap applies after sorting and dedup, so the kept portals are the first 4096 in
             // sort order. For example, 4100 unique portals give Omitted 4.
-            if (unique.Count > 4096)
+            if (unique.Count > Caps.PortalsMax)
             {
-                report.Omitted = unique.Count - 4096;
-                unique.RemoveRange(4096, report.Omitted);
+                report.Omitted = unique.Count - Caps.PortalsMax;
+                unique.RemoveRange(Caps.PortalsMax, report.Omitted);
             }
             // Tagged counts only what ships, after dedup and the cap.
             foreach (PortalSnapshot p in unique) if (p.Tag.Length > 0) report.Tagged++;

@@ -61,13 +61,13 @@ namespace TelleTo.Core
                 }
                 s.Prefab = prefab;
                 s.Name = Name(s.Name, prefab);
-                s.MaxLevel = Names.Clamp(s.MaxLevel, 1, 20);
+                s.MaxLevel = Names.Clamp(s.MaxLevel, 1, Caps.StationLevelMax);
                 stations.Add(s);
             }
             // Sorting before Cap makes the cap keep the ordinally lowest prefabs, so the result
             // does not depend on input order.
             stations.Sort((a, b) => string.CompareOrdinal(a.Prefab, b.Prefab));
-            Cap(stations, 256, ref r.DroppedStations);
+            Cap(stations, Caps.StationsMax, ref r.DroppedStations);
             // Rebuilt after the cap so recipes and pieces that name a station cut by the cap are
             // counted as dangling.
             stationIds = new HashSet<string>(stations.Select(s => s.Prefab), StringComparer.Ordinal);
@@ -103,7 +103,7 @@ namespace TelleTo.Core
                 d.Amount = Names.Clamp(d.Amount, 1, 10000);
                 d.Station = StationRef(d.Station, stationIds, r);
                 d.RepairStation = StationRef(d.RepairStation, stationIds, r);
-                d.MinStationLevel = Names.Clamp(d.MinStationLevel, 0, 20);
+                d.MinStationLevel = Names.Clamp(d.MinStationLevel, 0, Caps.StationLevelMax);
                 d.QualityResultAmountMultiplier = Names.Clamp(d.QualityResultAmountMultiplier, 0d, 100d);
                 // Only the exact string "custom" survives; any other value, null included, becomes
                 // "vanilla".
@@ -112,7 +112,7 @@ namespace TelleTo.Core
             }
             recipes.Sort((a, b) => string.CompareOrdinal(a.Id, b.Id));
             // Sorted by id first, so the 4096 cap keeps the lowest ids.
-            Cap(recipes, 4096, ref r.DroppedRecipes);
+            Cap(recipes, Caps.RecipesMax, ref r.DroppedRecipes);
 
             List<PieceDef> pieces = new List<PieceDef>();
             HashSet<string> pieceIds = new HashSet<string>(StringComparer.Ordinal);
@@ -131,7 +131,7 @@ namespace TelleTo.Core
                 pieces.Add(p);
             }
             pieces.Sort((a, b) => string.CompareOrdinal(a.Prefab, b.Prefab));
-            Cap(pieces, 4096, ref r.DroppedPieces);
+            Cap(pieces, Caps.PiecesMax, ref r.DroppedPieces);
 
             Dictionary<string, ProcessorDef> processors = new Dictionary<string, ProcessorDef>(StringComparer.Ordinal);
             foreach (ProcessorDef p in m.Processors ?? new List<ProcessorDef>())
@@ -182,11 +182,11 @@ namespace TelleTo.Core
                 List<List<PrefabAmount>> lists = new List<List<PrefabAmount>>();
                 // With AnyOneOf, 19 inputs split into processes of 8, 8 and 3 that share one
                 // output. A required set over 8 cannot be split and is dropped.
-                if (inputs.Count <= 8) lists.Add(inputs);
+                if (inputs.Count <= Caps.ProcessInputsMax) lists.Add(inputs);
                 else if (p.AnyOneOf)
                 {
-                    for (int at = 0; at < inputs.Count; at += 8)
-                        lists.Add(inputs.GetRange(at, Math.Min(8, inputs.Count - at)));
+                    for (int at = 0; at < inputs.Count; at += Caps.ProcessInputsMax)
+                        lists.Add(inputs.GetRange(at, Math.Min(Caps.ProcessInputsMax, inputs.Count - at)));
                     r.SplitProcesses++;
                 }
                 else { r.DroppedProcesses++; continue; }
@@ -208,7 +208,7 @@ namespace TelleTo.Core
                 }
             }
             processes.Sort((a, b) => CompareProcess(a, b));
-            Cap(processes, 2048, ref r.DroppedProcesses);
+            Cap(processes, Caps.ProcessesMax, ref r.DroppedProcesses);
 
             // Only processors that some kept process uses stay.
             HashSet<string> used = new HashSet<string>(processes.Select(p => p.Processor), StringComparer.Ordinal);
@@ -218,9 +218,9 @@ namespace TelleTo.Core
             kept.Sort((a, b) => string.CompareOrdinal(a.Prefab, b.Prefab));
             // Processes of processors cut by the 256 cap are removed as well, so no kept process
             // refers to a missing processor.
-            if (kept.Count > 256)
+            if (kept.Count > Caps.ProcessorsMax)
             {
-                Cap(kept, 256, ref r.DroppedProcessors);
+                Cap(kept, Caps.ProcessorsMax, ref r.DroppedProcessors);
                 HashSet<string> stillUsed = new HashSet<string>(kept.Select(p => p.Prefab), StringComparer.Ordinal);
                 r.DroppedProcesses += processes.RemoveAll(p => !stillUsed.Contains(p.Processor));
             }
@@ -231,7 +231,7 @@ namespace TelleTo.Core
             // Removes whole entries from the sorted tails, pieces first, then recipes, then
             // processes. For example, 12010 with a last piece of 12 resources ends at 11998 after
             // one removal.
-            while (count > 12000)
+            while (count > Caps.RecipeEntriesMax)
             {
                 if (pieces.Count > 0) { count -= pieces[pieces.Count - 1].Resources.Count; pieces.RemoveAt(pieces.Count - 1); r.DroppedPieces++; }
                 else if (recipes.Count > 0) { count -= recipes[recipes.Count - 1].Resources.Count; recipes.RemoveAt(recipes.Count - 1); r.DroppedRecipes++; }
@@ -308,7 +308,7 @@ namespace TelleTo.Core
                 res.Add(x);
             }
             // The cap applies after merging and keeps the first 16 in listed order.
-            if (res.Count > 16) { r.DroppedResources += res.Count - 16; res.RemoveRange(16, res.Count - 16); }
+            if (res.Count > Caps.RequirementsMax) { r.DroppedResources += res.Count - Caps.RequirementsMax; res.RemoveRange(Caps.RequirementsMax, res.Count - Caps.RequirementsMax); }
             return res;
         }
 
@@ -327,7 +327,7 @@ namespace TelleTo.Core
                 seen[prefab] = x;
                 res.Add(x);
             }
-            if (res.Count > 16) { r.DroppedResources += res.Count - 16; res.RemoveRange(16, res.Count - 16); }
+            if (res.Count > Caps.RequirementsMax) { r.DroppedResources += res.Count - Caps.RequirementsMax; res.RemoveRange(Caps.RequirementsMax, res.Count - Caps.RequirementsMax); }
             return res;
         }
 

@@ -6,7 +6,7 @@ using TelleTo.Contract;
 
 namespace TelleTo.Core;
 
-// Single-flight upload state machine (00-overview.md §7.1):
+// Single-flight upload state machine:
 //
 //   Tick() → [nothing in flight?] → pick what to send (spooled BLOB if any, else a spooled MESSAGE)
 //          → SEND(async, never block) → wait

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace TelleTo.Core;
 
-// The world allowlist (00-overview.md §3): a server may operate on several worlds
+// The world allowlist: a server may operate on several worlds
 // and `CalreVik.Worlds` restricts the mod to the listed ones.
 public static class WorldAllowlist
 {
