@@ -1,5 +1,6 @@
 using BepInEx;
 using HarmonyLib;
+using TelleTo.Contract;
 using TelleTo.Net;
 
 namespace TelleTo
@@ -33,7 +34,7 @@ namespace TelleTo
                 Log.Error("game member access check failed (game update changed a field?): " + memberCheck);
 
             Log.Info(string.Format("loaded v{0} (contract v{1}); game member access {2}; waiting for ZNet to decide client/server role",
-                Version, 1, memberCheck == null ? "ok" : "BROKEN"));
+                Version, Caps.SchemaVersion, memberCheck == null ? "ok" : "BROKEN"));
         }
 
         private void Update()

@@ -7,9 +7,9 @@ using TelleTo.Net;
 
 namespace TelleTo.Client {
     /// <summary>
-    /// The character document (mod web §4.2): the player's items, equipment, skills, trophies and
-    /// the two known-lists. Only durable state — no position, no health, no buffs and no file paths
-    /// (§15). Capturing means enumerating the game's own item lists, every one of them bounded and
+    /// The character document: the player's items, equipment, skills, trophies and
+    /// the two known-lists. Only durable state — no position, no health, no buffs and no file paths.
+    /// Capturing means enumerating the game's own item lists, every one of them bounded and
     /// sorted, so the same character always produces byte-identical JSON.
     /// </summary>
     internal static class CharacterCapture {
@@ -36,10 +36,10 @@ namespace TelleTo.Client {
             Skills(p, doc.Skills);
 
             // Each list is capped after sorting, so what is dropped is always the ordinal tail.
-            doc.Trophies = PrefabList(GameAccess.Trophies(p), 1024, "trophies");
+            doc.Trophies = PrefabList(GameAccess.Trophies(p), Caps.TrophiesMax, "trophies");
             KnownNameLookup.Tables known = KnownNameLookup.Current();
-            doc.KnownItems = KnownNameMapper.Map(GameAccess.KnownMaterial(p), known.Items, 8192).Prefabs;
-            doc.KnownRecipes = KnownNameMapper.Map(GameAccess.KnownRecipes(p), known.Recipes, 8192).Prefabs;
+            doc.KnownItems = KnownNameMapper.Map(GameAccess.KnownMaterial(p), known.Items, Caps.KnownMax).Prefabs;
+            doc.KnownRecipes = KnownNameMapper.Map(GameAccess.KnownRecipes(p), known.Recipes, Caps.KnownMax).Prefabs;
             doc.Deaths = DeathRecorder.ForMessage(p, doc.CapturedAt);
             doc.DeathCount = DeathRecorder.DeathCount();
             return doc;
@@ -95,7 +95,7 @@ namespace TelleTo.Client {
         /// <summary>
         /// Valheim's own prefab name for an item. m_dropPrefab is used where it is set; the
         /// ObjectDB lookup is the fallback for the rest. Either way this is the game's name —
-        /// never assembled from a display name (§11).
+        /// never assembled from a display name.
         /// </summary>
         public static string PrefabName(ItemDrop.ItemData d) {
             string name = null;
@@ -127,12 +127,12 @@ namespace TelleTo.Client {
                 inv.Grid.Height = 4;
                 return;
             }
-            int w = GameInfo.Clamp(game.GetWidth(), 1, 32);
-            int h = GameInfo.Clamp(game.GetHeight(), 1, 32);
+            int w = GameInfo.Clamp(game.GetWidth(), 1, Caps.GridEdgeMax);
+            int h = GameInfo.Clamp(game.GetHeight(), 1, Caps.GridEdgeMax);
             inv.Grid.Width = w;
             inv.Grid.Height = h;
             // the rows beyond the base four carry a purpose (InventoryMods.PurposeOf)
-            for (int y = 4; y < h; y++) {
+            for (int y = Caps.VanillaRows; y < h; y++) {
                 inv.Grid.ExtraRows.Add(new GridExtraRow { Y = y, Purpose = InventoryMods.PurposeOf(y, w) });
             }
 
@@ -159,7 +159,7 @@ namespace TelleTo.Client {
                 inv.Items.Add(new InventorySlot { X = x, Y = y, Equipped = d.m_equipped, Item = st });
                 // The cap counts kept stacks, so skipped ones don't use it up; the sort below runs
                 // after the cut.
-                if (inv.Items.Count >= 512) {
+                if (inv.Items.Count >= Caps.InventoryItemsMax) {
                     break;
                 }
             }
@@ -170,7 +170,7 @@ namespace TelleTo.Client {
             }
         }
 
-        /// <summary>Every skill the game reports, sorted by id; the cap is 128 (§4.2)</summary>
+        /// <summary>Every skill the game reports, sorted by id; the cap is Caps.SkillsMax</summary>
         static void Skills(Player p, List<TelleTo.Contract.Skill> list) {
             global::Skills sk = p.GetSkills();
             Dictionary<global::Skills.SkillType, global::Skills.Skill> data =
@@ -195,9 +195,9 @@ namespace TelleTo.Client {
             }
             list.Sort((a, b) => string.CompareOrdinal(a.Id, b.Id));
             // Applied after sorting, so the 128 kept are always the first by ordinal id.
-            if (list.Count > 128) {
-                Log.Warn(string.Format("skills: {0} dropped over the cap", list.Count - 128));
-                list.RemoveRange(128, list.Count - 128);
+            if (list.Count > Caps.SkillsMax) {
+                Log.Warn(string.Format("skills: {0} dropped over the cap", list.Count - Caps.SkillsMax));
+                list.RemoveRange(Caps.SkillsMax, list.Count - Caps.SkillsMax);
             }
         }
 

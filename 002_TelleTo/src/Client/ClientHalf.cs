@@ -85,7 +85,7 @@ namespace TelleTo.Client
             _helloSent = true;
             var obj = new JObject
             {
-                ["protocol"] = 1,
+                ["protocol"] = LinkChannel.Protocol,
                 ["modVersion"] = "0.5.0",
                 ["gameVersion"] = GameInfo.GameVersion(),
                 ["modSetHash"] = ModSetHash(),
@@ -186,7 +186,7 @@ namespace TelleTo.Client
             }
         }
 
-        // Validate, size-check (the §7 cap) and hand one message to the channel.
+        // Validate, size-check (the body cap) and hand one message to the channel.
         // Returns true only once the envelope has been accepted by the relay.
         public static bool Dispatch(LinkMessage msg, PayloadKind kind, string summary)
         {

@@ -92,10 +92,10 @@ namespace TelleTo.Client
                     },
                     Sprite = s.m_icons != null && s.m_icons.Length > 0 ? s.m_icons[0] : null,
                 });
-                // Hard limit of 10000 entries; the rest of ObjectDB is ignored.
-                if (entries.Count >= 10000)
+                // Hard limit of Caps.ItemExportMax entries; the rest of ObjectDB is ignored.
+                if (entries.Count >= Caps.ItemExportMax)
                 {
-                    Log.Warn(string.Format("items: ObjectDB has more than {0} items; the rest are dropped", 10000));
+                    Log.Warn(string.Format("items: ObjectDB has more than {0} items; the rest are dropped", Caps.ItemExportMax));
                     break;
                 }
             }
@@ -129,24 +129,24 @@ namespace TelleTo.Client
                 Exception error = null;
                 // The thread only sees rgba and the sizes; encoded and error are read after it has
                 // finished.
-                var thr = new Thread(() => { try { encoded = Png.EncodeRgba(rgba, width, height); } catch (Exception e) { error = e; } });
-                thr.IsBackground = true;
-                thr.Name = "RLVL-atlas-png";
-                thr.Start();
-                while (thr.IsAlive) yield return null;
+                var encoder = new Thread(() => { try { encoded = Png.EncodeRgba(rgba, width, height); } catch (Exception e) { error = e; } });
+                encoder.IsBackground = true;
+                encoder.Name = "RLVL-atlas-png";
+                encoder.Start();
+                while (encoder.IsAlive) yield return null;
                 // On an encode error, png stays null, icons are cleared and the item list is still
                 // sent.
                 if (error != null) { Log.Error("atlas PNG encode failed", error); break; }
 
                 // The atlas goes up whole or not at all, so one over the blob
                 // ceiling is retried at a smaller icon size.
-                int max = Math.Min(16777216, PluginConfig.UploadMaxBlobBytes.Value);
+                int max = Math.Min(Caps.BinaryMaxBytes, PluginConfig.UploadMaxBlobBytes.Value);
                 if (encoded.Length <= max) { png = encoded; atlasRef = Png.MakeRef(png); break; }
 
                 Log.Warn(string.Format("atlas at {0} px is {1} bytes (> Upload.MaxBlobBytes {2}); retrying smaller", size, encoded.Length, max));
                 // Steps: 64 or more gives 48, 48–63 gives 32, 32–47 gives 16, and below 32 gives
                 // 0, which ends the loop without an atlas.
-                size = size >= 64 ? 48 : size >= 48 ? PerRow : size >= PerRow ? 16 : 0;
+                size = size >= 64 ? 48 : size >= 48 ? 32 : size >= 32 ? 16 : 0;
             }
             // Icon rects would point into an atlas that is never sent, so they are cleared.
             if (png == null)

@@ -36,7 +36,7 @@ namespace TelleTo.Client
             if (explored == null) return null;
 
             var size = mm.m_textureSize;
-            if (size < 64 || size > 4096)
+            if (size < Caps.BitmapEdgeMin || size > Caps.BitmapEdgeMax)
             {
                 Log.Warn($"minimap textureSize {size} outside the contract range; map not sent");
                 return null;
@@ -50,7 +50,7 @@ namespace TelleTo.Client
 
             var m = new MapMessage
             {
-                ServerId = "pending",
+                ServerId = ClientHalf.PendingServerId,
                 CapturedAt = MessageJson.Timestamp(DateTime.UtcNow),
                 GameVersion = GameInfo.GameVersion(),
                 ModVersion = "0.5.0",
@@ -144,8 +144,8 @@ namespace TelleTo.Client
                 {
                     Type = typeId,
                     Label = MapPins.Label(Localized(pin.m_name)),
-                    X = GameInfo.Clamp(pin.m_pos.x, -32768, 32768),
-                    Z = GameInfo.Clamp(pin.m_pos.z, -32768, 32768),
+                    X = GameInfo.Clamp(pin.m_pos.x, -Caps.WorldCoordMax, Caps.WorldCoordMax),
+                    Z = GameInfo.Clamp(pin.m_pos.z, -Caps.WorldCoordMax, Caps.WorldCoordMax),
                     Checked = pin.m_checked,
                     Shared = MapPins.IsShared(pin.m_ownerID),
                 });
@@ -153,14 +153,14 @@ namespace TelleTo.Client
                 dist.Add((pin.m_pos - playerPos).sqrMagnitude);
             }
             // Over 2000 pins, only the 2000 nearest the player are kept.
-            if (pending.Count > 2000)
+            if (pending.Count > Caps.PinsMax)
             {
                 var indexes = new List<int>();
                 for (int i = 0; i < pending.Count; i++) indexes.Add(i);
                 indexes.Sort(delegate (int a, int b) { return dist[a].CompareTo(dist[b]); });
-                var near = new List<MapPin>(2000);
-                for (int i = 0; i < 2000; i++) near.Add(pending[indexes[i]]);
-                Log.Warn($"pins: {pending.Count - 2000} farthest pin(s) dropped over the cap of {2000}");
+                var near = new List<MapPin>(Caps.PinsMax);
+                for (int i = 0; i < Caps.PinsMax; i++) near.Add(pending[indexes[i]]);
+                Log.Warn($"pins: {pending.Count - Caps.PinsMax} farthest pin(s) dropped over the cap of {Caps.PinsMax}");
                 pending = near;
             }
             // Sorting by type, X and Z makes the list and hash independent of the game's pin

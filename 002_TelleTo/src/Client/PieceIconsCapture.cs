@@ -53,9 +53,9 @@ namespace TelleTo.Client
                 foreach (var kv in RecipeSources.Icons())
                 {
                     entries.Add(new Entry { Prefab = kv.Key, Sprite = kv.Value });
-                    // At most 8192 icons go into one atlas.
-                    if (entries.Count >= 8192)
-                    { Log.Warn($"piece icons: more than {8192}; the rest are left out"); break; }
+                    // At most PieceIconMap.MaxIcons icons go into one atlas.
+                    if (entries.Count >= PieceIconMap.MaxIcons)
+                    { Log.Warn($"piece icons: more than {PieceIconMap.MaxIcons}; the rest are left out"); break; }
                 }
             }
             catch (Exception e) { Log.Error("piece icon export: reading pieces and stations failed", e); _running = null; yield break; }
@@ -90,13 +90,13 @@ namespace TelleTo.Client
                 while (t.IsAlive) yield return null;
                 if (err != null) { Log.Error("piece atlas PNG encode failed", err); break; }
                 // The limit is the smaller of 16 MiB and the configured blob limit.
-                var cap = Math.Min(16777216, PluginConfig.UploadMaxBlobBytes.Value);
+                var cap = Math.Min(Caps.BinaryMaxBytes, PluginConfig.UploadMaxBlobBytes.Value);
                 if (encoded.Length <= cap) { png = encoded; atlasRef = Png.MakeRef(png); break; }
                 Log.Warn($"piece atlas at {size} px is {encoded.Length} bytes (> Upload.MaxBlobBytes {cap}); retrying smaller");
                 // Rectangles from the larger size are cleared so none survive into the smaller
                 // atlas.
                 foreach (var e in entries) e.Icon = null;
-                size = size >= 64 ? 48 : size >= 48 ? PerRow : size >= PerRow ? 16 : 0;
+                size = size >= 64 ? 48 : size >= 48 ? 32 : size >= 32 ? 16 : 0;
             }
             if (png == null) { Log.Warn("piece icon export: no atlas could be built; nothing sent"); _running = null; yield break; }
 
@@ -106,8 +106,8 @@ namespace TelleTo.Client
                 if (e.Icon != null && e.Icon.X != null) map.Icons[e.Prefab] = new[] { e.Icon.X.Value, e.Icon.Y.Value, e.Icon.W.Value, e.Icon.H.Value };
 
             var gz = LinkChannel.Gzip(MessageJson.Utf8NoBom.GetBytes(map.ToJson()));
-            if (gz.Length > 1048576)
-            { Log.Error($"piece icon map is {gz.Length} bytes gzip (> {1048576}); nothing sent"); _running = null; yield break; }
+            if (gz.Length > LinkChannel.MaxPayloadBytes(PayloadKind.PieceIcons))
+            { Log.Error($"piece icon map is {gz.Length} bytes gzip (> {LinkChannel.MaxPayloadBytes(PayloadKind.PieceIcons)}); nothing sent"); _running = null; yield break; }
             // The atlas blob is sent before the map that refers to it.
             LinkChannel.Send(PayloadKind.Blob, png,
                 $"piece atlas {atlasRef.Width}x{atlasRef.Height} sha256={atlasRef.Sha256.Substring(0, 12)}…");

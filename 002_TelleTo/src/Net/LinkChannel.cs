@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using TelleTo.Contract;
 
 namespace TelleTo.Net {
     /// <summary>
@@ -23,10 +24,10 @@ namespace TelleTo.Net {
         public static int MaxPayloadBytes(PayloadKind kind) {
             switch (kind) {
                 case PayloadKind.Hello: return 4 * 1024;
-                case PayloadKind.Character: return 2 * 1024 * 1024;
-                case PayloadKind.Map: return 8 * 1024 * 1024;
-                case PayloadKind.Items: return 12 * 1024 * 1024;
-                case PayloadKind.Blob: return 16 * 1024 * 1024;
+                case PayloadKind.Character: return Caps.CharacterMaxBytes;
+                case PayloadKind.Map: return Caps.MapMaxBytes;
+                case PayloadKind.Items: return Caps.ItemsMaxBytes;
+                case PayloadKind.Blob: return Caps.BinaryMaxBytes;
                 case PayloadKind.PieceIcons: return 1024 * 1024;
                 default: return 0;
             }

@@ -471,16 +471,16 @@ namespace TelleTo.Server
             }, res.Containers, out rep);
             // Only a sealed message passing the contract is spooled; a failing one is logged and
             // lost.
-            var sealed_ = Enricher.Seal(built, PluginConfig.ServerId.Value);
-            if (!sealed_.Ok)
+            var sealedMessage = Enricher.Seal(built, PluginConfig.ServerId.Value);
+            if (!sealedMessage.Ok)
             {
                 Log.Error(string.Format("chest scan {0}: containers message NOT sent, it fails the contract: {1}",
-                    _chestScans, Clip(sealed_.Reason, 400)));
+                    _chestScans, Clip(sealedMessage.Reason, 400)));
                 _chestStatus = "invalid";
                 return;
             }
-            var outcome = _spool.Put(sealed_.Kind, sealed_.Key, sealed_.CapturedAt, sealed_.Bytes, sealed_.BlobRefs, DateTime.UtcNow);
-            _chestStatus = "last " + sealed_.CapturedAt + " (" + rep.Containers + " containers)";
+            var outcome = _spool.Put(sealedMessage.Kind, sealedMessage.Key, sealedMessage.CapturedAt, sealedMessage.Bytes, sealedMessage.BlobRefs, DateTime.UtcNow);
+            _chestStatus = "last " + sealedMessage.CapturedAt + " (" + rep.Containers + " containers)";
             Log.Info(string.Format("chest scan {0}: {1} containers ({2} vehicles, {3} personal), {4} stacks in {5} entries, ",
                 _chestScans, rep.Containers, rep.Vehicles, rep.Private, rep.Stacks, rep.Entries)
                 + string.Format("{0} dropped, {1} duplicates removed, {2} gone mid-scan, {3} not player-built, {4} merged, {5} unreadable, ",
@@ -488,12 +488,12 @@ namespace TelleTo.Server
                 + string.Format("{0} omitted; {1} ms over {2} ticks (busiest {3} ms); ",
                     rep.OmittedShared + rep.OmittedPrivate, ChestScanner.Ms(res.Ms), res.Ticks, ChestScanner.Ms(res.BusiestTickMs))
                 + string.Format("{0} capturedAt={1} {2} bytes → {3}",
-                    sealed_.Key, sealed_.CapturedAt, sealed_.Bytes.Length, outcome));
+                    sealedMessage.Key, sealedMessage.CapturedAt, sealedMessage.Bytes.Length, outcome));
             if (rep.CapsApplied)
             {
                 Log.Warn(string.Format("chest scan {0}: contract caps applied: {1} container(s) clamped to {2} slots, {3} container(s) over {4} entries ({5} entries omitted), {6} container(s) dropped by the message caps",
-                    _chestScans, rep.SlotsClamped, 4096, rep.ContainersOverEntries,
-                    256, rep.EntriesOmitted, rep.OmittedShared + rep.OmittedPrivate));
+                    _chestScans, rep.SlotsClamped, Caps.ContainerSlotsMax, rep.ContainersOverEntries,
+                    Caps.ContainerItemsMax, rep.EntriesOmitted, rep.OmittedShared + rep.OmittedPrivate));
             }
             if (rep.InvalidStacks > 0)
             {
@@ -601,28 +601,28 @@ namespace TelleTo.Server
                 // The slot the scan started at, not the time it finished.
                 CapturedAtUtc = res.ScheduledAt,
             }, res.Portals, out rep);
-            var sealed_ = Enricher.Seal(built, PluginConfig.ServerId.Value);
-            if (!sealed_.Ok)
+            var sealedMessage = Enricher.Seal(built, PluginConfig.ServerId.Value);
+            if (!sealedMessage.Ok)
             {
                 Log.Error(string.Format("portal scan {0}: portals message NOT sent, it fails the contract: {1}",
-                    _portalScans, Clip(sealed_.Reason, 400)));
+                    _portalScans, Clip(sealedMessage.Reason, 400)));
                 _portalStatus = "invalid";
                 return;
             }
             // A spool outcome that is not a success is only logged; the next slot sends a fresh
             // snapshot.
-            var outcome = _spool.Put(sealed_.Kind, sealed_.Key, sealed_.CapturedAt, sealed_.Bytes, sealed_.BlobRefs, DateTime.UtcNow);
-            _portalStatus = "last " + sealed_.CapturedAt + " (" + rep.Portals + " portals)";
+            var outcome = _spool.Put(sealedMessage.Kind, sealedMessage.Key, sealedMessage.CapturedAt, sealedMessage.Bytes, sealedMessage.BlobRefs, DateTime.UtcNow);
+            _portalStatus = "last " + sealedMessage.CapturedAt + " (" + rep.Portals + " portals)";
             Log.Info(string.Format("portal scan {0}: {1} portals ({2} tagged), {3} duplicates removed, {4} tags clipped to {5}, ",
-                _portalScans, rep.Portals, rep.Tagged, res.Duplicates + rep.Duplicates, rep.TagsClipped, 64)
+                _portalScans, rep.Portals, rep.Tagged, res.Duplicates + rep.Duplicates, rep.TagsClipped, MapPins.LabelMax)
                 + string.Format("{0} without a usable prefab, {1} omitted; {2} ms over {3} ticks (busiest {4} ms); ",
                     rep.Invalid, rep.Omitted, ChestScanner.Ms(res.Ms), res.Ticks, ChestScanner.Ms(res.BusiestTickMs))
                 + string.Format("{0} capturedAt={1} {2} bytes → {3}",
-                    sealed_.Key, sealed_.CapturedAt, sealed_.Bytes.Length, outcome));
+                    sealedMessage.Key, sealedMessage.CapturedAt, sealedMessage.Bytes.Length, outcome));
             if (rep.Omitted > 0)
             {
                 Log.Warn(string.Format("portal scan {0}: {1} portal(s) above the contract's {2} dropped",
-                    _portalScans, rep.Omitted, 4096));
+                    _portalScans, rep.Omitted, Caps.PortalsMax));
             }
         }
 
@@ -714,22 +714,22 @@ namespace TelleTo.Server
                 int applied = PieceIconMap.Apply(normalised, icons, out total);
                 iconsNote = string.Format("{0} of {1} (atlas {2}…)", applied, total, icons.Sha12);
             }
-            var sealed_ = Enricher.Seal(normalised, PluginConfig.ServerId.Value);
-            if (!sealed_.Ok)
+            var sealedMessage = Enricher.Seal(normalised, PluginConfig.ServerId.Value);
+            if (!sealedMessage.Ok)
             {
-                Log.Error("recipes export NOT sent, it fails the contract: " + Clip(sealed_.Reason, 400));
+                Log.Error("recipes export NOT sent, it fails the contract: " + Clip(sealedMessage.Reason, 400));
                 _recipesStatus = "invalid";
                 return;
             }
-            var outcome = _spool.Put(sealed_.Kind, sealed_.Key, sealed_.CapturedAt, sealed_.Bytes,
-                sealed_.BlobRefs, DateTime.UtcNow);
+            var outcome = _spool.Put(sealedMessage.Kind, sealedMessage.Key, sealedMessage.CapturedAt, sealedMessage.Bytes,
+                sealedMessage.BlobRefs, DateTime.UtcNow);
             // Recorded only when the message will reach CalreVik; a full
             // spool is tried again at the next start.
             if (outcome != PutOutcome.SpoolFull)
             {
                 // The mark uses the server's mod set, the same key HasRecipesExport checks on the
                 // next run.
-                _spool.MarkRecipesExport(_gameVersion, ServerModSet(), sealed_.CapturedAt);
+                _spool.MarkRecipesExport(_gameVersion, ServerModSet(), sealedMessage.CapturedAt);
             }
             _recipesStatus = "sent";
             Log.Info(string.Format("recipes export: {0} recipes, {1} pieces, {2} stations, {3} processors, {4} processes, {5} entries, ",
@@ -737,7 +737,7 @@ namespace TelleTo.Server
                 + string.Format("custom formula: {0}, ids renamed: {1}, icons: {2}; {3} ms over {4} ticks (busiest {5} ms); ",
                     rep.CustomFormula, rep.RenamedIds, iconsNote, ChestScanner.Ms(res.Ms), res.Ticks, ChestScanner.Ms(res.BusiestTickMs))
                 + string.Format("{0} capturedAt={1} {2} bytes → {3}",
-                    sealed_.Key, sealed_.CapturedAt, sealed_.Bytes.Length, outcome));
+                    sealedMessage.Key, sealedMessage.CapturedAt, sealedMessage.Bytes.Length, outcome));
             if (rep.Dropped)
             {
                 Log.Warn(string.Format("recipes export: dropped to fit the contract: {0} recipes, {1} pieces, {2} stations, {3} processors (no usable conversion), {4} processes, {5} requirements",
@@ -746,7 +746,7 @@ namespace TelleTo.Server
             if (rep.DanglingStations > 0 || rep.SplitProcesses > 0 || rep.MergedResources > 0)
             {
                 Log.Debug(string.Format("recipes export: {0} unknown station reference(s) cleared, {1} obliterator conversion(s) split into groups of {2}, {3} duplicate requirement(s) summed",
-                    rep.DanglingStations, rep.SplitProcesses, 8, rep.MergedResources));
+                    rep.DanglingStations, rep.SplitProcesses, Caps.ProcessInputsMax, rep.MergedResources));
             }
         }
 
@@ -971,9 +971,9 @@ namespace TelleTo.Server
             Log.Info(string.Format("peer {0}: hello mod={1} protocol={2} game={3} modSet={4}… steam={5} admin={6}",
                 sender, modVersion, protocol, gameVersion, modSetHash?.Substring(0, System.Math.Min(12, modSetHash.Length)),
                 facts.SteamId ?? "none", facts.IsAdmin));
-            if (protocol != 1)
+            if (protocol != LinkChannel.Protocol)
             {
-                LinkChannel.SendControl(sender, "reject", string.Format("protocol {0} != server {1}: update the mod", protocol, 1));
+                LinkChannel.SendControl(sender, "reject", string.Format("protocol {0} != server {1}: update the mod", protocol, LinkChannel.Protocol));
                 return;
             }
             // With RequireExactModVersion set, any other client version is rejected; otherwise it
