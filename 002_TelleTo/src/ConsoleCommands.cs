@@ -58,9 +58,9 @@ namespace TelleTo
         {
             // With no subcommand the command reports status; arguments are compared lower-cased,
             // so "RLVL EXPORT NOW" behaves the same.
-            string a = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "status";
-            string b = args.Args.Length > 2 ? args.Args[2].ToLowerInvariant() : "";
-            switch (a)
+            string verb = args.Args.Length > 1 ? args.Args[1].ToLowerInvariant() : "status";
+            string what = args.Args.Length > 2 ? args.Args[2].ToLowerInvariant() : "";
+            switch (verb)
             {
                 case "status":
                     args.Context.AddString(string.Format(
@@ -70,14 +70,14 @@ namespace TelleTo
                     if (Roles.IsServer) args.Context.AddString("RLVL server: " + Server.ServerHalf.Status());
                     break;
                 // "export" with any other second word, or none, falls through to the usage line.
-                case "export" when b == "now":
+                case "export" when what == "now":
                     if (!Roles.IsClient) { args.Context.AddString("RLVL: not a client"); break; }
                     args.Context.AddString("RLVL: capturing character + map now");
                     // Passes false as setLogoutPoint, the same argument shape the profile-save
                     // postfix forwards.
                     Client.ClientHalf.OnProfileSaved(false);
                     break;
-                case "export" when b == "items":
+                case "export" when what == "items":
                     if (!Roles.IsClient) { args.Context.AddString("RLVL: not a client"); break; }
                     args.Context.AddString("RLVL: items export started (see the log)");
                     ItemsCapture.Start("console");

@@ -140,7 +140,7 @@ namespace TelleTo
         public static Dictionary<int, string> ZdoVarNames()
         {
             Dictionary<int, string> map = new Dictionary<int, string>();
-            foreach (FieldInfo f in typeof(ZDOVars).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+            foreach (FieldInfo f in typeof(ZDOVars).GetFields(AnyStatic))
             {
                 if (f.FieldType != typeof(int)) continue;
                 int value = (int)f.GetValue(null);

@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using TelleTo.Contract;
 using TelleTo.Core;
 
 namespace TelleTo
@@ -88,7 +89,7 @@ namespace TelleTo
                 new ConfigDescription("Largest PNG the mod will upload (bytes). " +
                 "10 MiB while CalreVik's nginx caps bodies there (ROK-1850); the " +
                 "contract allows 16 MiB. Also bounds the client's atlas.",
-                new AcceptableValueRange<int>(1024 * 1024, 16 * 1024 * 1024)));
+                new AcceptableValueRange<int>(1024 * 1024, Caps.BinaryMaxBytes)));
             UploadGzip = cfg.Bind("Upload", "Gzip", true,
                 "Server only. Send message bodies with Content-Encoding: gzip.");
             SpoolDirectory = cfg.Bind("Upload", "SpoolDirectory", "",
@@ -134,7 +135,7 @@ namespace TelleTo
             BaseMapTextureSize = cfg.Bind("BaseMap", "TextureSize", 2048,
                 new ConfigDescription("Server only. Edge of the rendered base map in pixels; must " +
                     "equal the clients' minimap textureSize (vanilla 2048) or the map is sent without a base map.",
-                    new AcceptableValueRange<int>(64, 4096)));
+                    new AcceptableValueRange<int>(Caps.BitmapEdgeMin, Caps.BitmapEdgeMax)));
             BaseMapPixelSizeMetres = cfg.Bind("BaseMap", "PixelSizeMetres", 12f,
                 new ConfigDescription("Server only. World metres per base-map pixel; must equal the " +
                     "clients' minimap pixel size (vanilla 12).",

@@ -12,8 +12,8 @@ namespace TelleTo.Client
         /// <summary>
         /// Existing histories live under this key; renaming it orphans them.
         /// </summary>
-        private const string DeathsKey = "TelleTo.deaths";
-        private const int HistoryCap = 200;
+        private const string DeathsKey = DeathHistory.CustomDataKey;
+        private const int HistoryCap = Caps.DeathsMax;
 
         // From Player.OnDeath. Runs on the game's main thread inside the game's
         // own death handling, so it must not let an exception through and must
@@ -39,8 +39,8 @@ namespace TelleTo.Client
                 cd.TryGetValue(DeathsKey, out raw);
                 var all = DeathHistory.Parse(raw);
                 // Only x and z are kept, the horizontal plane in Unity, where y is up.
-                var now = p.transform.position;
-                var rec = DeathHistory.Record(all, GameInfo.WorldUid(), now.x, now.z, DateTime.UtcNow);
+                var position = p.transform.position;
+                var rec = DeathHistory.Record(all, GameInfo.WorldUid(), position.x, position.z, DateTime.UtcNow);
                 if (rec == null)
                 {
                     Log.Warn("death not recorded: no usable world uid");
@@ -87,7 +87,7 @@ namespace TelleTo.Client
             // Math.Round rounds half to even: 2.5 gives 2 and 3.6 gives 4. Min before the cast
             // keeps huge values in int range (2e9 becomes 1000000), and Clamp turns negatives into
             // 0.
-            return GameInfo.Clamp((int)Math.Min(Math.Round(v.Value), 1000000), 0, 1000000);
+            return GameInfo.Clamp((int)Math.Min(Math.Round(v.Value), Caps.DeathCountMax), 0, Caps.DeathCountMax);
         }
     }
 }

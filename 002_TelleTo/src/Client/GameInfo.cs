@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx;
 using Newtonsoft.Json.Linq;
+using TelleTo.Contract;
 
 namespace TelleTo.Client
 {
@@ -14,7 +15,7 @@ namespace TelleTo.Client
     internal static class GameInfo
     {
         // Reported when the local SteamID cannot be read.
-        public const string PlaceholderSteamId = "76561197960265728";
+        public const string PlaceholderSteamId = Caps.SteamId64Min;
 
         /// <summary>
         /// Matches "0.221.6" or "0.221", not "1.2.3.4.5" or "0.221.6 (release)".

@@ -53,10 +53,10 @@ namespace TelleTo.Client
                 if (_isSlotCell != null)
                     for (int x = 0; x < width; x++)
                     {
-                        // Invoke writes the out slot name back into a[2].
-                        object[] a = new object[] { x, y, null };
-                        if ((bool)_isSlotCell.Invoke(null, a))
-                            return (a[2] as string ?? "").IndexOf("quick", StringComparison.OrdinalIgnoreCase) >= 0 ? "quickslot" : "equipment";
+                        // Invoke writes the out slot name back into args[2].
+                        object[] args = new object[] { x, y, null };
+                        if ((bool)_isSlotCell.Invoke(null, args))
+                            return (args[2] as string ?? "").IndexOf("quick", StringComparison.OrdinalIgnoreCase) >= 0 ? "quickslot" : "equipment";
                     }
             }
             catch (Exception e) { Log.Debug("row purpose probe failed: " + e.Message); }

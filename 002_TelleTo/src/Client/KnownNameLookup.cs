@@ -24,7 +24,7 @@ namespace TelleTo.Client
 
         private static Tables _tables;
         private static ObjectDB _db;
-        private static int _items = -1, _recipes = -1;
+        private static int _itemCount = -1, _recipeCount = -1;
 
         public static Tables Current()
         {
@@ -36,14 +36,14 @@ namespace TelleTo.Client
             int recipeCount = db.m_recipes != null ? db.m_recipes.Count : 0;
             // Reused only while the same ObjectDB holds the same item and recipe counts; an edit
             // that keeps both counts unchanged is not picked up.
-            if (_tables != null && ReferenceEquals(db, _db) && itemCount == _items && recipeCount == _recipes)
+            if (_tables != null && ReferenceEquals(db, _db) && itemCount == _itemCount && recipeCount == _recipeCount)
                 return _tables;
             // Cache fields are written only after Build returns, so a throwing build leaves the
             // previous tables in place.
             _tables = Build(db);
             _db = db;
-            _items = itemCount;
-            _recipes = recipeCount;
+            _itemCount = itemCount;
+            _recipeCount = recipeCount;
             return _tables;
         }
 
